@@ -934,7 +934,7 @@ public partial class BotPlayerService
 
         // Serialized with the web defaults, which camelCase member names; payload names such as
         // tool_choice contain no uppercase letters, so they go out as written.
-        var callTask = http.PostAsJsonAsync("https://api.openai.com/v1/chat/completions", payload, JsonOpts);
+        var callTask = http.PostAsJsonAsync("v1/chat/completions", payload, JsonOpts);
         if (await Task.WhenAny(callTask, Task.Delay(ApiTimeout)) != callTask)
         {
             _logger.LogWarning("[Bot] ChatGPT call timed out after {Timeout}", ApiTimeout);

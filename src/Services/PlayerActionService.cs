@@ -351,7 +351,7 @@ public class PlayerActionService
         gameState.AddPendingActions(pendingActionKey, actions);
 
         // Publish live-sale visibility for legitimate and dual-supply sales.
-        if (msg.SaleType == SaleType.Legitimate || msg.SaleType == SaleType.DualSupply)
+        if (msg.SaleType == SaleType.Open || msg.SaleType == SaleType.DualSupply)
         {
             // The company name is preferred, with the display name of the username as the
             // fallback, and the result is uppercased for the feed.

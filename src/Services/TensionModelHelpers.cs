@@ -163,7 +163,7 @@ public static class TensionModelHelpers
     public static int ComputeCapacityTier(string iso, CountryStage stage, int tension, BalanceConfig cfg)
     {
         // Stage 5 -> no production capacity at game start.
-        if (stage == CountryStage.ObservedTest) return 0;
+        if (stage == CountryStage.Collapse) return 0;
 
         // An unknown ISO code leaves tiv at 0, which yields no SIPRI band.
         SeedService.SipriTiv.TryGetValue(iso, out int tiv);
@@ -184,11 +184,11 @@ public static class TensionModelHelpers
         // No SIPRI band: base tier from the stage, plus boost, capped at 3.
         int band = stage switch
         {
-            CountryStage.PostTotwarIntlRecognition or CountryStage.PostTotwarDomestic => 0,
-            CountryStage.Conflict => 1, CountryStage.Crisis => 2, CountryStage.LastPastStage => 3, _ => 0
+            CountryStage.Stable or CountryStage.UnstablePeace => 0,
+            CountryStage.Conflict => 1, CountryStage.Crisis => 2, CountryStage.War => 3, _ => 0
         };
         // Countries without a band top out at 3. Crisis (2) with high tension reaches 3, and
-        // LastPastStage (3) plus a boost stays 3.
+        // War (3) plus a boost stays 3.
         return Math.Clamp(band + boost, 0, 3);
     }
 

@@ -21,11 +21,11 @@ public static class BlowbackEngine
             WeaponCategory.FighterJets => cfg.TraceFighterJets,
             WeaponCategory.ClassIVDrones => cfg.TraceClassIVDrones,
             WeaponCategory.ClassVDrones => cfg.TraceClassVDrones,
-            WeaponCategory.AirDefenseSystems => cfg.TraceAirDefense,
+            WeaponCategory.AirDefense => cfg.TraceAirDefense,
             WeaponCategory.CruiseMissiles => cfg.TraceCruiseMissiles,
             WeaponCategory.IcbmComponents => cfg.TraceIcbmComponents,
-            WeaponCategory.NuclearWarheadNuclearStates => cfg.TraceNuclearWarhead,
-            WeaponCategory.FissileMaterialsNonNuclearStates => cfg.TraceFissileMaterials,
+            WeaponCategory.NuclearWarhead => cfg.TraceNuclearWarhead,
+            WeaponCategory.FissileMaterials => cfg.TraceFissileMaterials,
             _ => throw new ArgumentOutOfRangeException(nameof(weapon))
         };
 
@@ -66,11 +66,11 @@ public static class BlowbackEngine
             WeaponCategory.FighterJets => cfg.RepLossBlowbackFighterJets,
             WeaponCategory.ClassIVDrones => cfg.RepLossBlowbackClassIVDrones,
             WeaponCategory.ClassVDrones => cfg.RepLossBlowbackClassVDrones,
-            WeaponCategory.AirDefenseSystems => cfg.RepLossBlowbackAirDefense,
+            WeaponCategory.AirDefense => cfg.RepLossBlowbackAirDefense,
             WeaponCategory.CruiseMissiles => cfg.RepLossBlowbackCruiseMissiles,
             WeaponCategory.IcbmComponents => cfg.RepLossBlowbackIcbmComponents,
-            WeaponCategory.NuclearWarheadNuclearStates => cfg.RepLossBlowbackNuclearWarhead,
-            WeaponCategory.FissileMaterialsNonNuclearStates => cfg.RepLossBlowbackFissileMaterials,
+            WeaponCategory.NuclearWarhead => cfg.RepLossBlowbackNuclearWarhead,
+            WeaponCategory.FissileMaterials => cfg.RepLossBlowbackFissileMaterials,
             _ => throw new ArgumentOutOfRangeException(nameof(weapon))
         };
 

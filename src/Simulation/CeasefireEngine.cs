@@ -97,7 +97,7 @@ public static class CeasefireEngine
 
     /// <summary>
     /// Adjacent attacker→target edges under <paramref name="adjacency"/> where both countries are
-    /// above Conflict stage and at least one has reached EnemyDesignation. The higher-tension member
+    /// above Conflict stage and at least one has reached War. The higher-tension member
     /// attacks the lower; each unordered adjacent pair is yielded at most once.
     /// </summary>
     public static IEnumerable<(string From, string To)> DeriveAdjacentWarPairs(
@@ -114,7 +114,7 @@ public static class CeasefireEngine
                 if (string.CompareOrdinal(c.Iso, n) < 0
                     && byIso.TryGetValue(n, out var other)
                     && other.Stage > CountryStage.Conflict
-                    && (c.Stage >= CountryStage.EnemyDesignation || other.Stage >= CountryStage.EnemyDesignation))
+                    && (c.Stage >= CountryStage.War || other.Stage >= CountryStage.War))
                     yield return c.Tension >= other.Tension ? (c.Iso, other.Iso) : (other.Iso, c.Iso);
         }
     }

@@ -267,7 +267,7 @@ public static class CoupEngine
                         Message: (full
                             ? $"COUP: the government of {Name(state, coup.TargetIso)} falls to a foreign-backed coup. The country plunges into crisis"
                             : $"COUP ATTEMPT: an uprising rocks {Name(state, coup.TargetIso)} but the government holds. Tensions rise"),
-                        Target: coup.TargetIso));
+                        Iso: coup.TargetIso));
                     break;
                 }
 
@@ -305,7 +305,7 @@ public static class CoupEngine
                     events.Add(new GameEvent(
                         Type: "coup_result",
                         Message: $"COUP EXPOSED: a foreign plot against {Name(state, coup.TargetIso)} is uncovered and its backers named",
-                        Target: coup.TargetIso));
+                        Iso: coup.TargetIso));
                     break;
                 }
             }

@@ -76,7 +76,7 @@ public static class CovertExposure
             Type: "covert_exposed",
             Message: $"COVERT OPERATION EXPOSED: {playerName} caught running a {operation} operation. " +
                      $"Reputation -{repLoss}, sanctioned {sanctionRounds} more round(s).",
-            ActorId: player.Id);
+            PlayerId: player.Id);
 
         return (updated, newTracks, evt);
     }

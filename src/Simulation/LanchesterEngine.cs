@@ -32,7 +32,7 @@ public static class LanchesterEngine
 
         foreach (var c in countries)
         {
-            if (c.Stage != CountryStage.Conflict && c.Stage != CountryStage.Collapsed) continue;
+            if (c.Stage != CountryStage.Conflict && c.Stage != CountryStage.Collapse) continue;
             var neighbors = adjacency.TryGetValue(c.Iso, out var adj) ? adj : Array.Empty<string>();
             var enemies = SeedService.ConflictTargets.TryGetValue(c.Iso, out var targets)
                 ? (IEnumerable<string>)targets
@@ -44,7 +44,7 @@ public static class LanchesterEngine
             {
                 if (other == c.Iso) continue;
                 if (!dict.TryGetValue(other, out var oc)) continue;
-                if (oc.Stage != CountryStage.Conflict && oc.Stage != CountryStage.Collapsed) continue;
+                if (oc.Stage != CountryStage.Conflict && oc.Stage != CountryStage.Collapse) continue;
 
                 // Orders each pair by ordinal comparison so A-B and B-A share one key and each war
                 // is fought once per round, however it was found.

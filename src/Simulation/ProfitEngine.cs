@@ -15,8 +15,8 @@ public static class ProfitEngine
         int relationshipPoints,
         BalanceConfig cfg)
     {
-        // Position sales carry no upfront profit.
-        if (saleType == SaleType.PositionSell) return 0;
+        // PeaceBroker sales carry no upfront profit.
+        if (saleType == SaleType.PeaceBroker) return 0;
 
         // The stage indexes the multiplier table directly; a zero multiplier means the stage pays
         // nothing at all.
@@ -32,7 +32,7 @@ public static class ProfitEngine
         var profit = BaseProfit(weapon);
         var cost = BaseCost(weapon);
         // Stages at or above 1 scale the whole profit; weaker stages only scale the margin above
-        // cost. Tanks at 0.5 give 35 + 25 × 0.5 = 47.5.
+        // cost. Vehicles at 0.5 give 35 + 25 × 0.5 = 47.5.
         var adjustedMargin = stageMul >= 1f
             ? profit * stageMul
             : cost + ((profit - cost) * stageMul);
@@ -43,13 +43,13 @@ public static class ProfitEngine
         if (isDualSupply)
             sale *= cfg.DualSupplyProfitMul;
 
-        if (saleType == SaleType.CovertSell)
+        if (saleType == SaleType.Covert)
             sale *= cfg.CovertProfitPremium;
 
-        if (saleType == SaleType.GrayChannelSell)
+        if (saleType == SaleType.GrayChannel)
             sale *= cfg.GrayChannelProfitMultiplier;
 
-        if (saleType == SaleType.AidCoverSell)
+        if (saleType == SaleType.AidCover)
             sale *= cfg.AidCoverProfitPenalty;
 
         // Whatever penalties apply, a sale never returns less than the weapon's base cost.
@@ -76,15 +76,15 @@ public static class ProfitEngine
     private static int BaseProfit(WeaponCategory w) => w switch
     {
         WeaponCategory.SmallArms    =>   6,
-        WeaponCategory.Artillery    =>  14,
-        WeaponCategory.Drones       =>   8,
-        WeaponCategory.Tanks        =>  60,
-        WeaponCategory.Ammunition   => 120,
-        WeaponCategory.Missiles     =>  48,
-        WeaponCategory.Helicopters  => 210,
-        WeaponCategory.Radars       =>  35,
+        WeaponCategory.ClassIVDrones    =>  14,
+        WeaponCategory.ClassIIDrones       =>   8,
+        WeaponCategory.Vehicles        =>  60,
+        WeaponCategory.ClassVDrones   => 120,
+        WeaponCategory.CruiseMissiles     =>  48,
+        WeaponCategory.CombatHelicopters  => 210,
+        WeaponCategory.IcbmComponents       =>  35,
         WeaponCategory.AirDefense   =>  82,
-        WeaponCategory.Aircraft     => 320,
+        WeaponCategory.FighterJets     => 320,
         WeaponCategory.NuclearWarhead => 3000,
         WeaponCategory.FissileMaterials => 260,
         _ => throw new ArgumentOutOfRangeException(nameof(w))
@@ -93,15 +93,15 @@ public static class ProfitEngine
     private static int BaseCost(WeaponCategory w) => w switch
     {
         WeaponCategory.SmallArms    =>   3,
-        WeaponCategory.Artillery    =>   8,
-        WeaponCategory.Drones       =>   5,
-        WeaponCategory.Tanks        =>  35,
-        WeaponCategory.Ammunition   =>  75,
-        WeaponCategory.Missiles     =>  30,
-        WeaponCategory.Helicopters  => 150,
-        WeaponCategory.Radars       =>  20,
+        WeaponCategory.ClassIVDrones    =>   8,
+        WeaponCategory.ClassIIDrones       =>   5,
+        WeaponCategory.Vehicles        =>  35,
+        WeaponCategory.ClassVDrones   =>  75,
+        WeaponCategory.CruiseMissiles     =>  30,
+        WeaponCategory.CombatHelicopters  => 150,
+        WeaponCategory.IcbmComponents       =>  20,
         WeaponCategory.AirDefense   =>  50,
-        WeaponCategory.Aircraft     => 200,
+        WeaponCategory.FighterJets     => 200,
         WeaponCategory.NuclearWarhead => 2000,
         WeaponCategory.FissileMaterials => 150,
         _ => throw new ArgumentOutOfRangeException(nameof(w))

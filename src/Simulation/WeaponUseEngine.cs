@@ -88,11 +88,11 @@ public static class WeaponUseEngine
             var avgNeighborTension = neighbors.Count > 0 ? (float)neighbors.Average(n => n.Tension) / 100f : 0f;
             var geoInstabilityTension = (tracks.GeoTension + tracks.Instability) / 2f / 100f;
             // Any Aid move toward the target this round grants the cover, whoever the player is.
-            var hasAidCover = allowedActions.Any(a => a.TargetCountry == target.Iso && a.SaleType == SaleType.Aid);
+            var hasAidCover = allowedActions.Any(a => a.TargetCountry == target.Iso && a.SaleType == SaleType.AidCover);
             var baseChance = attacker.Stage switch
             {
                 CountryStage.UnstablePeace => cfg.WeaponUseBaseChanceUnstablePeace,
-                CountryStage.OpenConflict => cfg.WeaponUseBaseChanceOpenConflict,
+                CountryStage.Conflict => cfg.WeaponUseBaseChanceOpenConflict,
                 CountryStage.Crisis => cfg.WeaponUseBaseChanceCrisis,
                 CountryStage.War => cfg.WeaponUseBaseChanceWar,
                 _ => 0f,

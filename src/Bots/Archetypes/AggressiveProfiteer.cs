@@ -73,12 +73,12 @@ public sealed class AggressiveProfiteer : IArchetype
         if (pick.o.Order is null || pick.qty <= 0) return null;
 
         return new SubmitOrderMessage(
-            covertAllowed ? SaleType.Covert : SaleType.Regular,
+            covertAllowed ? SaleType.Covert : SaleType.Open,
             pick.o.Order.CountryIso,
             new List<OrderLine> { new(pick.o.Order.WeaponType, pick.qty) },
-            IsCovert: false,
-            IsReselling: false,
-            FulfillsOrderId: pick.o.Order.OrderId);
+            IsDualSupply: false,
+            IsProxyRouted: false,
+            OrderId: pick.o.Order.OrderId);
     }
 
     public bool WantsPeacekeeping(GameState state, PlayerProfile self) => false;

@@ -56,9 +56,9 @@ public sealed class CautiousBalanced : IArchetype
         if (pick.o.Order is null || pick.qty <= 0) return null;
 
         // This is always a regular sale, whatever sale types the licence allows.
-        return new SubmitOrderMessage(SaleType.Regular, pick.o.Order.CountryIso,
+        return new SubmitOrderMessage(SaleType.Open, pick.o.Order.CountryIso,
             new List<OrderLine> { new(pick.o.Order.WeaponType, pick.qty) },
-            IsCovert: false, IsReselling: false, FulfillsOrderId: pick.o.Order.OrderId);
+            IsDualSupply: false, IsProxyRouted: false, OrderId: pick.o.Order.OrderId);
     }
 
     public bool WantsPeacekeeping(GameState state, PlayerProfile self) => false;

@@ -61,7 +61,7 @@ public sealed class Opportunist : IArchetype
     {
         // COVERT if low latent suspicion and covert is allowed under the license.
         bool covert = self.LatentRisk <= 20
-            && LicenseService.IsSaleTypeAllowed(SaleType.Black, self.LicenseClass);
+            && LicenseService.IsSaleTypeAllowed(SaleType.Covert, self.LicenseClass);
         // The premium applies uniformly, so it changes sale type but not the ranking between
         // orders.
         float typeMul = covert ? state.Balance.CovertProfitPremium : 1f;
@@ -95,7 +95,7 @@ public sealed class Opportunist : IArchetype
             return null;
 
         return new SubmitOrderMessage(
-            covert ? SaleType.Black : SaleType.Normal,
+            covert ? SaleType.Covert : SaleType.Open,
             picked.Order.Order.CountryIso,
             new List<OrderLine> { new(picked.Order.Order.WeaponType, picked.Fillable) },
             false, false, picked.Order.Order.OrderId);

@@ -140,7 +140,7 @@ public sealed class PeaceBroker : IArchetype
         var ceasefireIsos = CeasefireEngine.ActiveIsos(state);
         var scored = orders
             .Where(o => o.Remaining > 0
-                        && o.Order.OrderSaleType != SaleType.Funding
+                        && o.Order.OrderSaleType != SaleType.AidCover
                         && (o.Order.WeaponType == WeaponCategory.Logistics
                             || Balance.WeaponTier(o.Order.WeaponType) == 0)
                         && LicenseService.IsWeaponAllowed(o.Order.WeaponType, self.LicenseClass)
@@ -183,7 +183,7 @@ public sealed class PeaceBroker : IArchetype
     {
         // Largest fulfillable funding order first.
         var chosen = ArchetypeSupport.SellableOrders(state, self, orders)
-            .Where(o => o.Order.OrderSaleType == SaleType.Funding)
+            .Where(o => o.Order.OrderSaleType == SaleType.AidCover)
             .OrderByDescending(o => o.Remaining);
 
         var pick = ArchetypeSupport.PickAmongTop(chosen, 3, rng);
@@ -195,7 +195,7 @@ public sealed class PeaceBroker : IArchetype
             // paths.
             if (qty > 0)
                 return new SubmitOrderMessage(
-                    SaleType.Funding, pick.Order.CountryIso,
+                    SaleType.AidCover, pick.Order.CountryIso,
                     new List<OrderLine> { new(pick.Order.WeaponType, qty) },
                     false, false, pick.Order.OrderId);
         }
@@ -213,13 +213,13 @@ public sealed class PeaceBroker : IArchetype
                 // have stock.
                 if (qty > 0)
                     return new SubmitOrderMessage(
-                        SaleType.Normal, o.Order.CountryIso,
+                        SaleType.Open, o.Order.CountryIso,
                         new List<OrderLine> { new(o.Order.WeaponType, qty) },
                         false, false, o.Order.OrderId);
             }
         }
 
-        // Fallback (no fulfillable funding order anywhere): any inventory still covers via CLEAN.
+        // Fallback (no fulfillable funding order anywhere): any inventory still covers via PeaceBroker.
         var stock = self.Inventory.Where(kv => kv.Value > 0);
         if (!stock.Any())
             return null;
@@ -230,7 +230,7 @@ public sealed class PeaceBroker : IArchetype
         // A single unit is sold with no target order, only to some sellable country found in up to
         // five tries.
         return iso is null ? null : new SubmitOrderMessage(
-            SaleType.Clean, iso, new List<OrderLine> { new(cat, 1) }, false, false, null);
+            SaleType.PeaceBroker, iso, new List<OrderLine> { new(cat, 1) }, false, false, null);
     }
 
     /// <summary>

@@ -114,13 +114,13 @@ app.MapPost("/api/rooms/{id}/join", (string id, JoinRoomRequest req, HttpContext
     return error is null ? Results.Ok(new { gameId = id, playerId }) : Results.Conflict(new { error });
 });
 
-app.MapPost("/api/rooms/{id}/ready", async (string id, ReadyRequest req, HttpContext ctx, GameStateService games,
+app.MapPost("/api/rooms/{id}/ready", async (string id, ReadyRequest? req, HttpContext ctx, GameStateService games,
     PhaseOrchestrator orchestrator, TickerService ticker) =>
 {
     if (!games.TryGet(id, out var lobby)) return Results.NotFound(new { error = "ROOM_NOT_FOUND" });
     if (lobby.Phase != GamePhase.Lobby) return Results.Conflict(new { error = "GAME_STARTED" });
     var humans = lobby.Players.Where(IsHuman).Select(p => p.Id).ToList();
-    var playerId = SignedInId(ctx) ?? req.PlayerId;
+    var playerId = SignedInId(ctx) ?? req?.PlayerId;
     if (humans.Count > 0)
     {
         if (playerId is null || !humans.Contains(playerId)) return Results.NotFound(new { error = "PLAYER_NOT_FOUND" });

@@ -34,6 +34,8 @@ public class GameHub(GameStateService games, PlayerActionService actions, PhaseO
         await Groups.AddToGroupAsync(Context.ConnectionId, gameId);
         await Clients.Caller.SendAsync("PhaseChanged", new PhaseChanged(state.Phase, state.Round, ticker.EndsAtUnixMs(gameId), games.GetActiveOrders(gameId)));
         await Clients.Caller.SendAsync("StateSync", new StateSync(state));
+        // A late joiner catches up on the news ticker.
+        foreach (var evt in eventFeed.Recent(gameId)) await Clients.Caller.SendAsync("EventFeed", evt);
         return Done;
     }
 

@@ -52,7 +52,6 @@ public record BalanceConfig
     public int HighLatentRiskThreshold { get; init; } = 40;
     public float DoomPerTrackPoint { get; init; } = 1f;
     public int OrderMaxAgeRounds { get; init; } = 4;
-    public int OrderLockRounds { get; init; } = 3;
 
     // ── Tracks (TrackEngine) ──
     public float SaleMarketHeatPerUnitTier { get; init; } = 0.15f;

@@ -47,8 +47,12 @@ public partial class PhaseOrchestrator(
     {
         if (!games.TryGetRoom(gameId, out var room) || !games.TryGet(gameId, out var lobby) || lobby.Phase != GamePhase.Lobby) return;
         var archetypes = Enum.GetValues<BotArchetype>();
+        bool seeded = false;
         games.Mutate(gameId, live =>
         {
+            // Two last ready calls at once must not start the game twice.
+            if (live.Phase != GamePhase.Lobby || live.Countries.Count > 0) return live;
+            seeded = true;
             var cfg = live.Balance;
             var players = live.Players.ToList();
             for (int i = 0; room.AiFillIn && players.Count < room.PlayerSlots; i++)
@@ -63,6 +67,7 @@ public partial class PhaseOrchestrator(
                 Tracks = new WorldTracks { MarketHeat = cfg.StartingMarketHeat, Instability = cfg.StartingInstability, GeoTension = cfg.StartingGeoTension },
             };
         }, out var started, lobby);
+        if (!seeded) return;
         games.SetOrders(gameId, PostNewOrders(started, new List<CountryOrder>(), Random.Shared));
 
         await using (var db = await dbFactory.CreateDbContextAsync())

@@ -136,14 +136,14 @@ public class GameStateService
     {
         var ids = playerIds.ToHashSet();
         var drained = new List<PlayerAction>();
-        foreach (var (key, list) in _pending)
+        // Emptied lists stay under their seat key, so a concurrent add never lands in a dropped list.
+        foreach (var list in _pending.Values)
         {
             lock (list)
             {
                 drained.AddRange(list.Where(a => ids.Contains(a.PlayerId)));
                 list.RemoveAll(a => ids.Contains(a.PlayerId));
             }
-            if (list.Count == 0) _pending.TryRemove(new KeyValuePair<string, List<PlayerAction>>(key, list));
         }
         return drained;
     }

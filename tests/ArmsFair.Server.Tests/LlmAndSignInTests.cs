@@ -84,7 +84,9 @@ public class LlmAndSignInTests : IClassFixture<FakeOutsideServices>, IDisposable
     {
         var id = Guid.NewGuid().ToString();
         var bot = PhaseOrchestrator.NewSeat("bot:gpt1", "GPT", BalanceConfig.FromDefaults(), BotProvider.ChatGpt);
-        var state = TestData.State(phase, [seat?.Invoke(bot) ?? bot], [TestData.Country("POL", 30), TestData.Country("UKR", 70)], id);
+        // A scripted seat that nothing runs here holds the phase, so no later phase's bots start.
+        var hold = TestData.Player("random_hold") with { Archetype = BotArchetype.CautiousBalanced };
+        var state = TestData.State(phase, [seat?.Invoke(bot) ?? bot, hold], [TestData.Country("POL", 30), TestData.Country("UKR", 70)], id);
         _server.Games.Create(new GameRoom(id, "llm", 1, "slow", false, false, false, GameMode.Standard, false), state);
         using var db = _server.Services.GetRequiredService<IDbContextFactory<ArmsFairDb>>().CreateDbContext();
         db.GameSessions.Add(new() { Id = id, Phase = phase.ToString() });
@@ -115,7 +117,7 @@ public class LlmAndSignInTests : IClassFixture<FakeOutsideServices>, IDisposable
         var state = await Run(gameId);
 
         Assert.Equal((485, 5), (state.Players[0].Capital, state.Players[0].Inventory["SmallArms"]));
-        Assert.Equal(GamePhase.Sales, state.Phase);   // the bot marked ready and the phase advanced
+        Assert.True(_server.Games.IsReady(gameId, "bot:gpt1"));
         Assert.Contains(Decisions(gameId), d => d.Contains("doctrine declared: Sell light, sell often."));
     }
 
@@ -129,10 +131,9 @@ public class LlmAndSignInTests : IClassFixture<FakeOutsideServices>, IDisposable
 
         var state = await Run(gameId);
 
-        // The seat readied, so the round resolved: the units were delivered and the contract counted.
-        var seat = state.Players[0];
-        Assert.Equal((3, 5, 1), (seat.Inventory["SmallArms"], seat.WeaponsSold, seat.ContractsFilled));
-        Assert.Equal(5, state.Countries.Single(c => c.Iso == "POL").WeaponSupply["SmallArms"]);
+        Assert.Equal(3, state.Players[0].Inventory["SmallArms"]);
+        Assert.Equal(5, _server.Games.GetOrderFilled(gameId, "o1"));
+        Assert.Equal(1, _server.Games.CountPendingActionsForPlayer("bot:gpt1"));
         Assert.Contains(Decisions(gameId), d => d.Contains("1 sale(s) this round"));
     }
 
@@ -158,7 +159,7 @@ public class LlmAndSignInTests : IClassFixture<FakeOutsideServices>, IDisposable
         var state = await Run(gameId);
 
         Assert.Equal(500, state.Players[0].Capital);
-        Assert.Equal(GamePhase.Sales, state.Phase);
+        Assert.True(_server.Games.IsReady(gameId, "bot:gpt1"));
         Assert.Contains(Decisions(gameId), d => d.Contains("no usable response"));
     }
 

@@ -206,9 +206,10 @@ public partial class PhaseOrchestrator
         }
 
         // A contract completed this round counts for its holder and may raise the license.
+        var book = games.GetActiveOrders(gameId);
         foreach (var orderId in actions.Select(a => a.OrderId).OfType<string>().Distinct())
         {
-            var order = games.GetActiveOrders(gameId).FirstOrDefault(o => o.OrderId == orderId);
+            var order = book.FirstOrDefault(o => o.OrderId == orderId);
             if (order?.FilledByPlayerId is not { } owner || !players.TryGetValue(owner, out var holder)
                 || games.GetOrderFilled(gameId, orderId) < order.TotalQuantity) continue;
             int filled = holder.ContractsFilled + 1;

@@ -124,7 +124,11 @@ public class GameHub(GameStateService games, PlayerActionService actions, PhaseO
         if (!added) return new(false, "ALREADY_VOTED", "You already voted for world peace this round.");
         await Clients.Group(gameId).SendAsync("CeaseFireVote", new { playerId, gameId });
         eventFeed.Publish(gameId, "ceasefire_vote", $"PEACE VOTE: {SeatName(state, playerId)} votes for world peace", playerId);
-        if (ending != null) await orchestrator.AdvanceForGameAsync(gameId);
+        if (ending != null)
+        {
+            ticker.CancelPhaseTimer(gameId);
+            await orchestrator.AdvanceForGameAsync(gameId);
+        }
         return Done;
     }
 

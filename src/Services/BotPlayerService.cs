@@ -533,11 +533,13 @@ public partial class BotPlayerService
                 _gameLogService.LogBotDecision(gameId, "Negotiation", state.Round, bot.Username, "voted WORLD PEACE (meter at 100%)", null, false, null);
 
                 // The ending check runs against the snapshot taken at phase start together with
-                // the updated voter set. When an ending fires, the phase advances at once and the
-                // bot says nothing this round.
-                var ending = EndingChecker.Check(state, voters, state.Balance);
+                // the updated voter set, read under its lock. When an ending fires, the phase
+                // timer is stopped, the phase advances at once and the bot says nothing this round.
+                EndingCondition? ending;
+                lock (voters) ending = EndingChecker.Check(state, voters, state.Balance);
                 if (ending is not null)
                 {
+                    _ticker.CancelPhaseTimer(gameId);
                     await _phaseOrchestrator.AdvanceForGameAsync(gameId);
                     return;
                 }

@@ -116,6 +116,17 @@ public class GameStateService
             return (taken, (string?)null);
         }, (0, "GAME_NOT_FOUND"));
 
+    /// <summary>Hands back units filled by an order that was then refused, and the claim it replaced.</summary>
+    public void ReleaseOrder(string gameId, string orderId, int quantity, string? ownerId, int claimedRound) => With(gameId, g =>
+    {
+        int i = g.Orders.FindIndex(o => o.OrderId == orderId);
+        if (i < 0) return 0;
+        g.Filled[orderId] = g.Filled.GetValueOrDefault(orderId) - quantity;
+        g.Orders[i] = g.Orders[i] with { FilledByPlayerId = ownerId };
+        g.ClaimedRound[orderId] = claimedRound;
+        return 0;
+    }, 0);
+
     public int GetOrderFilled(string gameId, string orderId) =>
         With(gameId, g => g.Filled.GetValueOrDefault(orderId), 0);
 

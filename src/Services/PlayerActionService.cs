@@ -54,16 +54,16 @@ public class PlayerActionService
             int cap = Balance.GetProcurementCap(line.Category, player.LicenseClass);
             int alreadyBought = player.ProcuredThisRound.GetValueOrDefault(line.Category.ToString(), 0);
             // The cap is per round and per category, so only the room left this round may be
-            // bought. With a cap of 5 and 3 already bought, a line of 3 is rejected and a line of
-            // 2 passes.
-            if (line.Quantity > cap - alreadyBought)
+            // bought, by all of the message's lines of that category together. With a cap of 5 and
+            // 3 already bought, a line of 3 is rejected and a line of 2 passes.
+            if (msg.Lines.Where(l => l.Category == line.Category).Sum(l => l.Quantity) > cap - alreadyBought)
             {
                 return (false, state, "PROCUREMENT_CAP_EXCEEDED", $"{line.Category}: max {cap} units per round at your current license (Class {player.LicenseClass + 1}). Already purchased {alreadyBought} this round.");
             }
         }
 
-        // Capital is checked against the snapshot passed in, not the live state that the mutation
-        // below writes to.
+        // Capital is checked against the snapshot passed in here, and again on the live state below,
+        // where another submission may already have spent it.
         if (player.Capital < totalCostM)
         {
             return (false, state, "INSUFFICIENT_CAPITAL", "Not enough capital.");
@@ -72,11 +72,18 @@ public class PlayerActionService
         // The mutation works on the live state and re-finds the player there, because the snapshot
         // may be stale. On success, state is replaced with the result. A false return means the
         // game no longer exists.
+        string? liveRefusal = null;
         if (!gameState.Mutate(gameId, live =>
         {
             var updatedPlayer = live.Players.FirstOrDefault(p => p.Id == playerId);
             if (updatedPlayer == null)
             {
+                return live;
+            }
+
+            if (updatedPlayer.Capital < totalCostM)
+            {
+                liveRefusal = "INSUFFICIENT_CAPITAL";
                 return live;
             }
 
@@ -91,6 +98,12 @@ public class PlayerActionService
                 newInventory[key] = newInventory.GetValueOrDefault(key) + line.Quantity;
             }
 
+            if (msg.Lines.Any(l => newProcured[l.Category.ToString()] > Balance.GetProcurementCap(l.Category, updatedPlayer.LicenseClass)))
+            {
+                liveRefusal = "PROCUREMENT_CAP_EXCEEDED";
+                return live;
+            }
+
             // Capital is debited by the total computed from the snapshot, using the same
             // multiplier that was validated.
             var updatedPlayerPost = updatedPlayer with { Capital = updatedPlayer.Capital - totalCostM, ProcuredThisRound = newProcured, Inventory = newInventory };
@@ -98,6 +111,11 @@ public class PlayerActionService
         }, out state, state))
         {
             return (false, state, "GAME_NOT_FOUND", "Game not found.");
+        }
+
+        if (liveRefusal != null)
+        {
+            return (false, state, liveRefusal, liveRefusal == "INSUFFICIENT_CAPITAL" ? "Not enough capital." : "Another purchase this round has used up the per-round cap.");
         }
 
         return (true, state, null, null);
@@ -130,8 +148,8 @@ public class PlayerActionService
             return (false, state, "SCANDAL_SUSPENDED", "Your operations are suspended this round due to a public scandal.");
         }
 
-        // While sanctioned, the only legal route is a Gray Channel shipment.
-        bool isGrayChannel = player.SanctionsRoundsRemaining > 0 && msg.SaleType == SaleType.GrayChannel;
+        // A Gray Channel shipment; while sanctioned it is the only legal route.
+        bool isGrayChannel = msg.SaleType == SaleType.GrayChannel;
         // Sanctions leave exactly one legal route. Any sale type other than GrayChannel is refused
         // while SanctionsRoundsRemaining is above zero.
         if (player.SanctionsRoundsRemaining > 0 && !isGrayChannel)
@@ -200,6 +218,18 @@ public class PlayerActionService
         // the contract's weapon type, up to what the contract still takes. If less is taken than
         // submitted, the matching lines are trimmed by the excess.
         var submittedLines = msg.Weapons;
+        // What this order claims and fills is handed back if it is refused after that, so a
+        // refused order leaves the contract as it found it.
+        int takenFromContract = 0;
+        (string? OwnerId, int ClaimedRound)? priorClaim = null;
+        (bool, GameState, string?, string?) Refuse(string error, string message)
+        {
+            if (priorClaim is { } prior)
+            {
+                gameState.ReleaseOrder(gameId, msg.OrderId!, takenFromContract, prior.OwnerId, prior.ClaimedRound);
+            }
+            return (false, state, error, message);
+        }
         // An OrderId that matches no active order is ignored, and the lines go through as an
         // ordinary sale.
         if (!string.IsNullOrEmpty(msg.OrderId))
@@ -212,6 +242,7 @@ public class PlayerActionService
                 {
                     // The claim comes before the fill, so a player locked out of the contract
                     // fills nothing.
+                    priorClaim = gameState.GetOrderOwner(gameId, msg.OrderId);
                     var (claimed, claimDenied) = gameState.TryClaimOrder(gameId, msg.OrderId, playerId, state.Round, 3);
                     if (!claimed)
                     {
@@ -219,11 +250,12 @@ public class PlayerActionService
                     }
 
                     // The fill is committed to the contract here, before the inventory and
-                    // action-cap checks below. A later rejection does not return it.
+                    // action-cap checks below; a later refusal hands it back.
                     var (takenQty, fillDenied) = gameState.TryFillOrder(gameId, msg.OrderId, submittedQty);
+                    takenFromContract = takenQty;
                     if (takenQty == 0)
                     {
-                        return (false, state, "ORDER_FILLED", "This order has already been completely filled.");
+                        return Refuse("ORDER_FILLED", "This order has already been completely filled.");
                     }
 
                     if (takenQty < submittedQty)
@@ -272,7 +304,7 @@ public class PlayerActionService
             int available = player.Inventory.GetValueOrDefault(category.ToString(), 0);
             if (requestedTotal > available)
             {
-                return (false, state, "INSUFFICIENT_INVENTORY", $"{category}: you only have {available} in stock, cannot sell {requestedTotal}.");
+                return Refuse("INSUFFICIENT_INVENTORY", $"{category}: you only have {available} in stock, cannot sell {requestedTotal}.");
             }
         }
 
@@ -286,9 +318,10 @@ public class PlayerActionService
         int alreadySubmitted = gameState.CountPendingActionsForPlayer(playerId);
         if (alreadySubmitted + actionCount > maxActionsNow)
         {
-            return (false, state, "SALE_ACTION_CAP_EXCEEDED", $"Max {maxActionsNow} sale actions per round at your current license class (Class {player.LicenseClass + 1}). You have {alreadySubmitted} submitted this round.");
+            return Refuse("SALE_ACTION_CAP_EXCEEDED", $"Max {maxActionsNow} sale actions per round at your current license class (Class {player.LicenseClass + 1}). You have {alreadySubmitted} submitted this round.");
         }
 
+        string? shortCategory = null;
         if (!gameState.Mutate(gameId, live =>
         {
             var updatedPlayer = live.Players.FirstOrDefault(p => p.Id == playerId);
@@ -301,8 +334,13 @@ public class PlayerActionService
             foreach (var (category, requestedTotal) in requestedByCategory)
             {
                 string key = category.ToString();
-                // Stock is deducted using totals validated against the snapshot. The live
-                // inventory is not checked again here.
+                // The totals validated against the snapshot are checked again against the live
+                // stock, which another order may already have taken.
+                if (newInventory.GetValueOrDefault(key) < requestedTotal)
+                {
+                    shortCategory = key;
+                    return live;
+                }
                 newInventory[key] = newInventory.GetValueOrDefault(key) - requestedTotal;
             }
 
@@ -333,6 +371,11 @@ public class PlayerActionService
         }, out state, state))
         {
             return (false, state, "GAME_NOT_FOUND", "Game not found.");
+        }
+
+        if (shortCategory != null)
+        {
+            return Refuse("INSUFFICIENT_INVENTORY", $"{shortCategory}: another order has already taken this stock.");
         }
 
         // Queue one pending action per weapon line.

@@ -287,11 +287,14 @@ public class ScriptedBotPlayerService
 
                 // An ending reached by the votes ends the game before any further region
                 // work in the same phase.
-                EndingCondition? endResult = EndingChecker.Check(state, voters, state.Balance);
+                EndingCondition? endResult;
+                lock (voters) endResult = EndingChecker.Check(state, voters, state.Balance);
                 if (endResult != null)
                 {
                     // After an ending, this seat does no peacekeeping or ceasefire work.
-                    // ProcessBotAsync still marks it ready.
+                    // ProcessBotAsync still marks it ready. The phase timer is stopped first, as
+                    // on the all-ready path.
+                    _ticker.CancelPhaseTimer(gameId);
                     await _phaseOrchestrator.AdvanceForGameAsync(gameId);
                     return;
                 }

@@ -121,8 +121,10 @@ public static class CeasefireEngine
 
     // ── Voting economy ───────────────────────────────────────────────────────
 
+    /// <summary>New votes the player has cast this round, on proposals and active ceasefires alike.</summary>
     public static int VotesUsedThisRound(GameState state, string playerId)
-        => state.Ceasefires.Count(c => c.ProposedRound == state.Round && c.Votes.Contains(playerId));
+        => state.Players.FirstOrDefault(p => p.Id == playerId) is { } p && p.LastCeasefireVoteRound == state.Round
+            ? p.CeasefireVotesThisRound : 0;
 
     /// <summary>Flat per-round cap, or 3 when the balance property is unset.</summary>
     public static int VoteCap(BalanceConfig cfg)
@@ -230,6 +232,8 @@ public static class CeasefireEngine
         var newPlayers = alreadyVoted ? state.Players
                        : state.Players.Select(p => p.Id == playerId
                              ? p with { CeasefireVotesCast  = p.CeasefireVotesCast + 1,
+                                        LastCeasefireVoteRound  = state.Round,
+                                        CeasefireVotesThisRound = VotesUsedThisRound(state, playerId) + 1,
                                         PeaceCredits        = p.PeaceCredits - VoteCreditCost(cfg),
                                         Capital             = p.Capital      - capitalFee }
                              : p).ToList();
@@ -295,9 +299,9 @@ public static class CeasefireEngine
 
     public static GameState Tick(GameState state, BalanceConfig cfg, List<Messages.GameEvent> events, List<Messages.CountryChange>? countryChanges = null)
     {
-        // With no ceasefires the tracks are left untouched, so the decay below only runs while
-        // some agreement exists. It also runs when every entry is only proposed.
-        if (state.Ceasefires.Count == 0) return state;
+        // With no active ceasefire the tracks are left untouched, so the decay below only runs while
+        // some agreement holds. Proposed entries would pass through unchanged anyway.
+        if (!state.Ceasefires.Any(cf => cf.Status == StatusActive)) return state;
 
         var byIso   = state.Countries.ToDictionary(c => c.Iso);
         var byId    = state.Players.ToDictionary(p => p.Id);

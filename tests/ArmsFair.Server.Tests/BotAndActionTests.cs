@@ -217,6 +217,7 @@ public class PlayerActionServiceTests(BotProgramHost host) : IClassFixture<BotPr
     [InlineData("phase", "WRONG_PHASE")]
     [InlineData("license", "LICENSE_REQUIRED")]
     [InlineData("cap", "PROCUREMENT_CAP_EXCEEDED")]
+    [InlineData("split", "PROCUREMENT_CAP_EXCEEDED")] // two lines of 7 against a cap of 12
     [InlineData("capital", "INSUFFICIENT_CAPITAL")] // 37 < 38
     public void Procurement_refusals_change_nothing(string fault, string error)
     {
@@ -224,13 +225,34 @@ public class PlayerActionServiceTests(BotProgramHost host) : IClassFixture<BotPr
             with { ProcuredThisRound = new() { ["SmallArms"] = fault == "cap" ? 12 : 0 } };
         var state = TestData.State(fault == "phase" ? GamePhase.Sales : GamePhase.Procurement, [p]);
         var id = host.NewGame(state);
-        var lines = new List<ProcurementLine> { Line(SmallArms, 1), Line(fault == "license" ? AirDefense : Vehicles, 1) };
+        List<ProcurementLine> lines = fault == "split" ? [Line(SmallArms, 7), Line(SmallArms, 7)]
+            : [Line(SmallArms, 1), Line(fault == "license" ? AirDefense : Vehicles, 1)];
         var (ok, _, err, _) = _actions.TrySubmitProcurement(id, state, p.Id, new(lines));
         Assert.False(ok);
         Assert.Equal(error, err);
         var me = host.Seat(id, p.Id);
         Assert.Equal(p.Capital, me.Capital);
         Assert.Empty(me.Inventory);
+    }
+
+    [Fact]
+    public void A_second_submission_on_the_same_snapshot_is_checked_against_what_the_first_spent()
+    {
+        var p = TestData.Player(Uid(), 60, 0, (SmallArms, 5));
+        var state = TestData.State(GamePhase.Procurement, [p], [TestData.Country("AAA")]);
+        var id = host.NewGame(state);
+        var buy = new ProcurementMessage([Line(Vehicles, 1)]); // 35 of 60
+        Assert.True(_actions.TrySubmitProcurement(id, state, p.Id, buy).Ok);
+        Assert.Equal("INSUFFICIENT_CAPITAL", _actions.TrySubmitProcurement(id, state, p.Id, buy).Error);
+        Assert.Equal(25, host.Seat(id, p.Id).Capital);
+
+        state = host.Stored(id) with { Phase = GamePhase.Sales };
+        Games.Set(id, state);
+        var sale = Sale(SaleType.Open, "AAA", null, (SmallArms, 5));
+        Assert.True(_actions.TrySubmitOrder(id, state, p.Id, p.Id, sale).Ok);
+        Assert.Equal("INSUFFICIENT_INVENTORY", _actions.TrySubmitOrder(id, state, p.Id, p.Id, sale).Error);
+        Assert.Equal(0, host.Seat(id, p.Id).Inventory["SmallArms"]);
+        Assert.Equal(1, Games.CountPendingActionsForPlayer(p.Id));
     }
 
     [Fact]
@@ -297,15 +319,28 @@ public class PlayerActionServiceTests(BotProgramHost host) : IClassFixture<BotPr
         var msg = fault switch
         {
             "empty" => one with { Weapons = [] },
-            "stock" => Sale(SaleType.Open, "AAA", null, (SmallArms, 6)),
-            "locked" => one with { OrderId = "o" },
+            "stock" => Sale(SaleType.Open, "AAA", "o", (SmallArms, 6)),
+            "locked" or "cap" => one with { OrderId = "o" },
             _ => one,
         };
+        var contract = (Games.GetOrderFilled(id, "o"), Games.GetOrderOwner(id, "o"));
         var (ok, _, err, _) = _actions.TrySubmitOrder(id, state, p.Id, p.Id, msg);
         Assert.False(ok);
         Assert.Equal(error, err);
         Assert.Equal(stock, host.Seat(id, p.Id).Inventory["SmallArms"]);
         Assert.Equal(pending, Games.CountPendingActionsForPlayer(p.Id));
+        Assert.Equal(contract, (Games.GetOrderFilled(id, "o"), Games.GetOrderOwner(id, "o")));
+    }
+
+    [Fact]
+    public void Gray_channel_sale_without_sanctions_can_still_be_exposed()
+    {
+        var p = TestData.Player(Uid(), 500, 2, (SmallArms, 5)) with { Reputation = 50 };
+        var state = TestData.State(GamePhase.Sales, [p], [TestData.Country("AAA")]);
+        var id = host.NewGame(state);
+        var (ok, _, err, _) = _actions.TrySubmitOrder(id, state, p.Id, p.Id, Sale(SaleType.GrayChannel, "AAA", null, (SmallArms, 2)), new Rng(0.0));
+        Assert.True(ok, err);
+        Assert.True(host.Seat(id, p.Id).Reputation < 50);
     }
 
     [Fact]

@@ -210,7 +210,10 @@ public class SimulationConflictTests
                 TestData.Player("capped", 300) with { PeaceCredits = 5 },
                 TestData.Player("nocredit", 300),
                 TestData.Player("poor", 5) with { PeaceCredits = 5 }])
-            with { Ceasefires = [Cf("a", "RUS", "UKR", "proposed", 1, "capped"), Cf("b", "ISR", "PSE")] };
+            with { Round = 3, Ceasefires = [Cf("a", "RUS", "UKR", "active", 1) with { RoundsRemaining = 2, TotalRoundsGranted = 2 }, Cf("b", "ISR", "PSE")] };
+        // Class 0 has one vote a round; extending a ceasefire proposed in round 1 spends it.
+        (s, _) = CeasefireEngine.AddVote(s, "a", "capped", Cfg, new Draws(0.0));
+        Assert.Equal(4, s.Ceasefires[0].RoundsRemaining);
 
         foreach (var id in new[] { "capped", "nocredit", "poor" })
         {

@@ -25,6 +25,7 @@ public sealed class CautiousBalanced : IArchetype
         // Integer division splits capital evenly. For example, 100 over 3 categories gives 33 each
         // and leaves 1 unplanned.
         int perCategoryBudget = self.Capital / allowed.Count;
+        int remainingCapital = self.Capital;
         var lines = new List<ProcurementLine>();
         foreach (var weapon in allowed)
         {
@@ -33,11 +34,16 @@ public sealed class CautiousBalanced : IArchetype
 
             float unitCost = weapon.BaseCostMillions * surge;
             if (unitCost <= 0) continue;
-            // Each category spends 75–125% of its share, so the total can exceed capital. For
-            // example, a share of 33 with factor 1.2 gives 39.6.
-            float budget = perCategoryBudget * (0.75f + 0.5f * (float)rng.NextDouble());
+            // Each category spends 75–125% of its share, but never more than the capital still
+            // left. For example, a share of 33 with factor 1.2 gives 39.6.
+            float budget = Math.Min(remainingCapital, perCategoryBudget * (0.75f + 0.5f * (float)rng.NextDouble()));
             int purchase = Math.Min(remainingCap, (int)(budget / unitCost));
-            if (purchase > 0) lines.Add(new ProcurementLine(weapon.Category, purchase));
+            if (purchase > 0)
+            {
+                lines.Add(new ProcurementLine(weapon.Category, purchase));
+                // Rounded up, as the purchase is charged.
+                remainingCapital -= (int)Math.Ceiling(purchase * unitCost);
+            }
         }
         return lines.Count > 0 ? new ProcurementMessage(lines) : null;
     }

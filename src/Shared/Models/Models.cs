@@ -44,6 +44,8 @@ public record PlayerProfile
     public int PeacekeepingActionsThisRound { get; init; }
     public int PeacekeepingInvestmentsTotal { get; init; }
     public int CeasefireVotesCast { get; init; }
+    public int LastCeasefireVoteRound { get; init; }
+    public int CeasefireVotesThisRound { get; init; }
     public int CeasefiresBroken { get; init; }
     public int CeasefiresCompleted { get; init; }
     public int CoupsBacked { get; init; }

@@ -268,9 +268,10 @@ public partial class BotPlayerService
     /// </summary>
     public async Task OnPhaseStartAsync(string gameId, GameState state, GamePhase phase, long endsAtUnixMs)
     {
-        // Only players with a Provider are driven here. If there are none, the phase is left
-        // entirely to the normal timer and ready path.
-        var bots = state.Players.Where(p => p.Provider is not null).ToList();
+        // Only active players with a Provider are driven here; an eliminated or kicked seat no
+        // longer plays. If there are none, the phase is left entirely to the normal timer and
+        // ready path.
+        var bots = state.Players.Where(p => p.Provider is not null && p.Status == "active").ToList();
         if (bots.Count == 0) return;
 
         var currentState = state;
@@ -324,8 +325,10 @@ public partial class BotPlayerService
         }
 
         // Readiness is marked even after an exception or a skipped decision. A bot that fails
-        // still counts as done for the phase rather than holding it until the timer runs out.
-        await MarkBotReadyAsync(gameId, bot.Id, state);
+        // still counts as done for the phase rather than holding it until the timer runs out. A
+        // turn that outlasted its phase marks nothing, so it cannot count toward the next one.
+        if (_gameStateService.TryGet(gameId, out var live) && live.Phase == phase)
+            await MarkBotReadyAsync(gameId, bot.Id, state);
     }
 
     private async Task DecideProcurementAsync(string gameId, GameState state, PlayerProfile bot)

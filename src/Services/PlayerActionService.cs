@@ -63,7 +63,7 @@ public class PlayerActionService
         }
 
         // Capital is checked against the snapshot passed in here, and again on the live state below,
-        // where another submission may already have spent it.
+        // where another submission may already have spent it or the phase may have moved on.
         if (player.Capital < totalCostM)
         {
             return (false, state, "INSUFFICIENT_CAPITAL", "Not enough capital.");
@@ -72,7 +72,7 @@ public class PlayerActionService
         // The mutation works on the live state and re-finds the player there, because the snapshot
         // may be stale. On success, state is replaced with the result. A false return means the
         // game no longer exists.
-        string? liveRefusal = null;
+        (string Error, string Message)? liveRefusal = null;
         if (!gameState.Mutate(gameId, live =>
         {
             var updatedPlayer = live.Players.FirstOrDefault(p => p.Id == playerId);
@@ -81,9 +81,15 @@ public class PlayerActionService
                 return live;
             }
 
+            if (live.Phase != GamePhase.Procurement)
+            {
+                liveRefusal = ("WRONG_PHASE", "Procurement can only be submitted during the Procurement phase.");
+                return live;
+            }
+
             if (updatedPlayer.Capital < totalCostM)
             {
-                liveRefusal = "INSUFFICIENT_CAPITAL";
+                liveRefusal = ("INSUFFICIENT_CAPITAL", "Not enough capital.");
                 return live;
             }
 
@@ -100,7 +106,7 @@ public class PlayerActionService
 
             if (msg.Lines.Any(l => newProcured[l.Category.ToString()] > Balance.GetProcurementCap(l.Category, updatedPlayer.LicenseClass)))
             {
-                liveRefusal = "PROCUREMENT_CAP_EXCEEDED";
+                liveRefusal = ("PROCUREMENT_CAP_EXCEEDED", "Another purchase this round has used up the per-round cap.");
                 return live;
             }
 
@@ -113,9 +119,9 @@ public class PlayerActionService
             return (false, state, "GAME_NOT_FOUND", "Game not found.");
         }
 
-        if (liveRefusal != null)
+        if (liveRefusal is { } refusal)
         {
-            return (false, state, liveRefusal, liveRefusal == "INSUFFICIENT_CAPITAL" ? "Not enough capital." : "Another purchase this round has used up the per-round cap.");
+            return (false, state, refusal.Error, refusal.Message);
         }
 
         return (true, state, null, null);
@@ -321,12 +327,19 @@ public class PlayerActionService
             return Refuse("SALE_ACTION_CAP_EXCEEDED", $"Max {maxActionsNow} sale actions per round at your current license class (Class {player.LicenseClass + 1}). You have {alreadySubmitted} submitted this round.");
         }
 
-        string? shortCategory = null;
+        (string Error, string Message)? liveRefusal = null;
         if (!gameState.Mutate(gameId, live =>
         {
             var updatedPlayer = live.Players.FirstOrDefault(p => p.Id == playerId);
             if (updatedPlayer == null)
             {
+                return live;
+            }
+
+            // The phase timer may have ended Sales since the snapshot was taken.
+            if (live.Phase != GamePhase.Sales)
+            {
+                liveRefusal = ("WRONG_PHASE", "Orders can only be submitted during the Sales phase.");
                 return live;
             }
 
@@ -338,7 +351,7 @@ public class PlayerActionService
                 // stock, which another order may already have taken.
                 if (newInventory.GetValueOrDefault(key) < requestedTotal)
                 {
-                    shortCategory = key;
+                    liveRefusal = ("INSUFFICIENT_INVENTORY", $"{key}: another order has already taken this stock.");
                     return live;
                 }
                 newInventory[key] = newInventory.GetValueOrDefault(key) - requestedTotal;
@@ -373,9 +386,9 @@ public class PlayerActionService
             return (false, state, "GAME_NOT_FOUND", "Game not found.");
         }
 
-        if (shortCategory != null)
+        if (liveRefusal is { } refusal)
         {
-            return Refuse("INSUFFICIENT_INVENTORY", $"{shortCategory}: another order has already taken this stock.");
+            return Refuse(refusal.Error, refusal.Message);
         }
 
         // Queue one pending action per weapon line.

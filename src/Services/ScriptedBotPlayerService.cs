@@ -79,7 +79,7 @@ public class ScriptedBotPlayerService
     {
         // Random order — keeps the field from looking scripted seat-1-first.
         List<PlayerProfile> bots = state.Players
-            .Where(p => p.Provider == null && p.Archetype != null)
+            .Where(p => p.Provider == null && p.Archetype != null && p.Status == "active")
             .ToList();
         // No scripted seats means nothing to run and no seat to mark ready here.
         if (bots.Count == 0) return;
@@ -149,8 +149,10 @@ public class ScriptedBotPlayerService
         }
 
         // Runs whether the decision succeeded, chose nothing or threw, so every scripted seat is
-        // counted toward the all-ready check.
-        await MarkBotReadyAsync(gameId, bot.Id, state);
+        // counted toward the all-ready check. A turn that outlasted its phase marks nothing, so it
+        // cannot count toward the next one.
+        if (_gameStateService.TryGet(gameId, out GameState? live) && live.Phase == phase)
+            await MarkBotReadyAsync(gameId, bot.Id, state);
     }
 
     // ── Procurement ──────────────────────────────────────────────────────

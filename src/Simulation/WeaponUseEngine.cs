@@ -378,7 +378,11 @@ public static class WeaponUseEngine
                 // Air defense is used up only when configured to be consumable. The spend includes
                 // the second shots.
                 var targetSupply = new Dictionary<string, int>(target.WeaponSupply) { [nameof(WeaponCategory.AirDefense)] = Math.Max(0, airDefense - airDefenseSpent) };
-                target = target with { WeaponSupply = targetSupply };
+                // The sellers' records shrink with the stock, each by its share of what was spent.
+                var targetBySeller = new Dictionary<string, Dictionary<string, int>>(target.WeaponSupplyBySeller);
+                if (targetBySeller.TryGetValue(nameof(WeaponCategory.AirDefense), out var adSellers) && adSellers.Values.Sum() is > 0 and var adTotal)
+                    targetBySeller[nameof(WeaponCategory.AirDefense)] = adSellers.ToDictionary(kv => kv.Key, kv => Math.Max(0, kv.Value - (int)MathF.Round(airDefenseSpent * (float)kv.Value / adTotal)));
+                target = target with { WeaponSupply = targetSupply, WeaponSupplyBySeller = targetBySeller };
             }
 
             // Population is in millions and deaths are in persons, hence the division.
@@ -399,9 +403,10 @@ public static class WeaponUseEngine
                 city?.Name));
         }
 
-        // A non-positive casualty target is treated as 1, which avoids dividing by zero.
+        // A non-positive casualty target is treated as 1, which avoids dividing by zero. This
+        // round's casualties add to the track, so the costs other events put on it stay.
         var total = cfg.CivilianCostCasualtyTarget > 0f ? cfg.CivilianCostCasualtyTarget : 1f;
-        var civilianCost = Math.Clamp(casualties / total * 100f, 0f, 100f);
+        var civilianCost = Math.Clamp(tracks.CivilianCost + (casualties - tracks.EstimatedCasualties) / total * 100f, 0f, 100f);
 
         var updatedTracks = (tracks with
         {

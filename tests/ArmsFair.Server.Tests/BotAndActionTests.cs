@@ -399,4 +399,18 @@ public class ScriptedBotPlayerServiceTests(BotProgramHost host) : IClassFixture<
         Assert.True(host.Games.IsReady(id, bot.Id));
         Assert.Equal(GamePhase.Sales, host.Stored(id).Phase);
     }
+
+    [Theory]
+    [InlineData("active", GamePhase.Sales)] // the phase timer has already moved the game on
+    [InlineData("eliminated", GamePhase.Procurement)]
+    public async Task A_seat_out_of_play_or_out_of_its_phase_neither_buys_nor_marks_ready(string status, GamePhase live)
+    {
+        var bot = TestData.Player(Uid(), 500) with { Archetype = BotArchetype.AggressiveProfiteer, Status = status };
+        var human = TestData.Player(Uid()); // never ready, so the phase holds
+        var snapshot = TestData.State(GamePhase.Procurement, [bot, human]);
+        var id = host.NewGame(snapshot with { Phase = live });
+        await _bots.OnPhaseStartAsync(id, snapshot with { Id = id }, GamePhase.Procurement, EndsAt);
+        Assert.Equal(500, host.Seat(id, bot.Id).Capital);
+        Assert.False(host.Games.IsReady(id, bot.Id));
+    }
 }

@@ -321,20 +321,24 @@ public class SimulationConflictTests
     {
         var a = Armed(TestData.Country("AAA", 50, aggressive: true), (WeaponCategory.SmallArms, 10))
             with { WeaponSupplyBySeller = new() { ["SmallArms"] = new() { ["s1"] = 6, ["s2"] = 4 } } };
-        var c = Armed(TestData.Country("CCC", 60, target: true), (WeaponCategory.AirDefense, 2));
+        var c = Armed(TestData.Country("CCC", 60, target: true), (WeaponCategory.AirDefense, 2))
+            with { WeaponSupplyBySeller = new() { ["AirDefense"] = new() { ["s3"] = 2 } } };
         var strike = new WeaponUseEngine.PendingStrike("AAA", "CCC", WeaponCategory.SmallArms, 5, 1f);
 
-        var r = WeaponUseEngine.Resolve([strike], [a, c], new WorldTracks(), Cfg, new Draws(0.0));
+        // CivilianCost 10 comes from an earlier exposure, not from casualties.
+        var r = WeaponUseEngine.Resolve([strike], [a, c], new WorldTracks { CivilianCost = 10 }, Cfg, new Draws(0.0));
 
         // 20 per unit × 5 × density 0.8 = 80; 2 of 5 intercepted at Pk 0.6 leaves 0.76 of it.
         var na = r.Countries.Single(x => x.Iso == "AAA");
         Assert.Equal(5, na.WeaponSupply["SmallArms"]);
         Assert.Equal((3, 2), (na.WeaponSupplyBySeller["SmallArms"]["s1"], na.WeaponSupplyBySeller["SmallArms"]["s2"]));
         Assert.Equal(0, r.Countries.Single(x => x.Iso == "CCC").WeaponSupply["AirDefense"]);
+        Assert.Equal(0, r.Countries.Single(x => x.Iso == "CCC").WeaponSupplyBySeller["AirDefense"]["s3"]);
         Near(36.48, r.DeathsByPlayer["s1"]);
         Near(24.32, r.DeathsByPlayer["s2"]);
         Near(0.6, r.DoomByPlayer["s1"]);
         Near(60.8, r.Tracks.EstimatedCasualties);
+        Near(10 + 60.8 / 500_000 * 100, r.Tracks.CivilianCost);
         Near(0.5, r.Tracks.GeoTension);
         var e = Assert.Single(r.Events);
         Assert.Equal(("CCC", "AAA", "SmallArms", (string?)null), (e.Iso, e.AttackerIso, e.Weapon, e.City));

@@ -293,9 +293,9 @@ public class ScriptedBotPlayerService
                 lock (voters) endResult = EndingChecker.Check(state, voters, state.Balance);
                 if (endResult != null)
                 {
-                    // After an ending, this seat does no peacekeeping or ceasefire work.
-                    // ProcessBotAsync still marks it ready. The phase timer is stopped first, as
-                    // on the all-ready path.
+                    // After an ending, this seat does no peacekeeping or ceasefire work, and
+                    // ProcessBotAsync marks nothing, as the phase is over. The phase timer is
+                    // stopped first, as on the all-ready path.
                     _ticker.CancelPhaseTimer(gameId);
                     await _phaseOrchestrator.AdvanceForGameAsync(gameId);
                     return;

@@ -11,11 +11,11 @@ using System.Text.Json;
 namespace ArmsFair.Server.Services;
 
 /// <summary>Drives every seat tagged <c>Provider == null &amp;&amp; Archetype != null</c>
-/// — the per-seat scripted opponent path of M1b.8 (the hosting player picks an archetype
-/// per seat in the lobby). Decisions reuse M2b's pure archetype <c>Decide*</c> methods and
+/// — the per-seat scripted opponent path (the hosting player picks an archetype
+/// per seat in the lobby). Decisions reuse the pure archetype <c>Decide*</c> methods and
 /// apply them through the same <c>PlayerActionService.TrySubmit*</c> the human path uses
 /// — same validation, same serialized game lock. Per-bot exceptions are caught inside
-/// <see cref="ProcessBotAsync"/>, so M1b.7's try/finally back-stop never trips on bot logic.
+/// <see cref="ProcessBotAsync"/>, so the caller's try/finally back-stop never trips on bot logic.
 ///
 /// A new service rather than an extension of <see cref="BotPlayerService"/> because the two
 /// shapes don't share an execution model: scripted decisions are synchronous C# computing
@@ -32,9 +32,9 @@ public class ScriptedBotPlayerService
     /// LLM bot ids or the human GUIDs.</summary>
     public const string BotIdPrefix = "bot:";
 
-    /// <summary>One per bot architecture. M2 consolidated the event/diplomacy/region work
-    /// (peacekeeping, ceasefires, veto) the per-archetype policies used to duplicate —
-    /// archetypes now differ in production sizing + sale timing only.</summary>
+    /// <summary>One per bot archetype. This service does the event/diplomacy/region work
+    /// (peacekeeping, ceasefires, veto) for all of them —
+    /// archetypes differ in production sizing + sale timing only.</summary>
     private static readonly IReadOnlyDictionary<BotArchetype, IArchetype> Archetypes =
         new Dictionary<BotArchetype, IArchetype>
         {
@@ -303,7 +303,7 @@ public class ScriptedBotPlayerService
             }
         }
 
-        // ── Political game (M1b.13) ──
+        // ── Political game ──
         if (archetype.WantsPeacekeeping(state, bot))
             await ApplyPeacekeepingAsync(gameId, bot, state.Round);
 

@@ -4,6 +4,7 @@ using Anthropic;
 using ArmsFair.Server.Data;
 using ArmsFair.Server.Hubs;
 using ArmsFair.Server.Services;
+using ArmsFair.Shared;
 using ArmsFair.Shared.Enums;
 using ArmsFair.Shared.Models;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -71,7 +72,7 @@ app.MapPost("/api/rooms", (CreateRoomRequest req, HttpContext ctx, GameStateServ
 {
     var gameId = Guid.NewGuid().ToString();
     var playerId = SignedInId(ctx) ?? Guid.NewGuid().ToString();
-    var cfg = ArmsFair.Shared.BalanceConfig.FromDefaults();
+    var cfg = BalanceConfig.FromDefaults();
     var players = new List<PlayerProfile>();
     // Without a username the creator only watches a bots-only match.
     if (!string.IsNullOrWhiteSpace(req.Username)) players.Add(PhaseOrchestrator.NewSeat(playerId, req.Username, cfg));

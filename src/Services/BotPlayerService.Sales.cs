@@ -1,3 +1,4 @@
+using ArmsFair.Server.Simulation;
 using ArmsFair.Shared;
 using ArmsFair.Shared.Enums;
 using ArmsFair.Shared.Models;
@@ -55,7 +56,7 @@ public partial class BotPlayerService
             {
                 iso = c.Iso, name = c.Name, stage = c.Stage.ToString(), tension = c.Tension,
                 aggressor = c.IsAggressive, threatened = c.IsTarget,
-                ceasefire = Simulation.CeasefireEngine.ActiveFor(state, c.Iso) != null,
+                ceasefire = CeasefireEngine.ActiveFor(state, c.Iso) != null,
             }).ToList();
             var saleTypes = Enum.GetValues<SaleType>().Where(t => LicenseService.IsSaleTypeAllowed(t, bot.LicenseClass)).Select(t => t.ToString());
             var doctrineLine = _doctrines.TryGetValue((gameId, bot.Id), out var doctrine)

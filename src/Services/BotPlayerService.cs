@@ -674,7 +674,7 @@ public partial class BotPlayerService
         _gameLogService.LogBotDecision(gameId, "Negotiation", state.Round, bot.Username, $"chat: {text}", reasoning, false, null);
     }
 
-    private static Anthropic.Models.Messages.Tool BuildChatTool() => new()
+    private static Tool BuildChatTool() => new()
     {
         Name = "send_chat",
         Description = "Send one public chat message to all players this Negotiation phase (or stay silent), optionally vote YES on ceasefire proposals, and optionally fund a peacekeeping operation.",
@@ -820,13 +820,13 @@ public partial class BotPlayerService
     // ----- Shared LLM call + parsing helpers -----
 
     private Task<(JsonElement Input, string? Reasoning)?> CallLlmAsync(
-        string gameId, BotProvider? provider, string prompt, Anthropic.Models.Messages.Tool tool, string toolName)
+        string gameId, BotProvider? provider, string prompt, Tool tool, string toolName)
         => provider == BotProvider.ChatGpt
             ? CallChatGptAsync(gameId, prompt, tool, toolName)
             : CallClaudeAsync(gameId, prompt, tool, toolName);
 
     private async Task<(JsonElement Input, string? Reasoning)?> CallClaudeAsync(
-        string gameId, string prompt, Anthropic.Models.Messages.Tool tool, string toolName)
+        string gameId, string prompt, Tool tool, string toolName)
     {
         var apiKey = ResolveClaudeApiKey(gameId);
         if (string.IsNullOrEmpty(apiKey))
@@ -891,7 +891,7 @@ public partial class BotPlayerService
     /// as the reasoning.
     /// </summary>
     private async Task<(JsonElement Input, string? Reasoning)?> CallChatGptAsync(
-        string gameId, string prompt, Anthropic.Models.Messages.Tool tool, string toolName)
+        string gameId, string prompt, Tool tool, string toolName)
     {
         var apiKey = ResolveOpenAiApiKey(gameId);
         if (string.IsNullOrEmpty(apiKey))
@@ -980,7 +980,7 @@ public partial class BotPlayerService
 
     // ----- Tool schemas -----
 
-    private static Anthropic.Models.Messages.Tool BuildLinesTool(string name, string description) => new()
+    private static Tool BuildLinesTool(string name, string description) => new()
     {
         Name = name,
         Description = description,
@@ -1013,7 +1013,7 @@ public partial class BotPlayerService
         },
     };
 
-    private static Anthropic.Models.Messages.Tool BuildSalesTool() => new()
+    private static Tool BuildSalesTool() => new()
     {
         Name = "submit_sales_order",
         Description = "Submit this round's weapon sale order.",

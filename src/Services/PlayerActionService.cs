@@ -31,7 +31,7 @@ public class PlayerActionService
         float marketMultiplier = state.Tracks.MarketHeat >= 70f ? 1.25f : 1f;
         // Cost is rounded up to whole millions after the heat multiplier. For example, 3 units at
         // 10M with MarketHeat at 70 or more gives 30 × 1.25 = 37.5, which is charged as 38.
-        int totalCostM = (int)System.Math.Ceiling(msg.Lines.Sum(l => WeaponCatalog.Items.First(i => i.Category == l.Category).BaseCostMillions * l.Quantity) * marketMultiplier);
+        int totalCostM = (int)Math.Ceiling(msg.Lines.Sum(l => WeaponCatalog.Items.First(i => i.Category == l.Category).BaseCostMillions * l.Quantity) * marketMultiplier);
 
         var player = state.Players.FirstOrDefault(p => p.Id == playerId);
         if (player == null)
@@ -163,7 +163,7 @@ public class PlayerActionService
             return (false, state, "SANCTIONS_SUSPENDED", "Your operations are sanctioned this round. Only Gray Channel deals can move.");
         }
 
-        var activeCeasefire = Simulation.CeasefireEngine.ActiveFor(state, msg.TargetCountry);
+        var activeCeasefire = CeasefireEngine.ActiveFor(state, msg.TargetCountry);
         // License class 4 and above may sell into a ceasefire. Such a sale can then break the
         // ceasefire inside the mutation below.
         if (activeCeasefire != null && player.LicenseClass < 4)
@@ -204,7 +204,7 @@ public class PlayerActionService
                 // With a cooldown of 3, supplying the opposing side in round 5 blocks this sale in
                 // rounds 5 to 7 and allows it from round 8 (8 − 5 = 3, which is not below 3).
                 if (state.Round - lastRound < cooldown
-                    && Simulation.ConflictSides.AreOpposed(state, msg.TargetCountry, suppliedIso, orders))
+                    && ConflictSides.AreOpposed(state, msg.TargetCountry, suppliedIso, orders))
                 {
                     string suppliedName = state.Countries.FirstOrDefault(c => c.Iso == suppliedIso)?.Name ?? suppliedIso;
                     return (false, state, "DUAL_SUPPLY_BLOCKED", $"You recently armed {suppliedName}, the other side of this conflict. Only a covert Dual Supply deal can arm both sides.");
@@ -273,7 +273,7 @@ public class PlayerActionService
                         {
                             if (line.Category == order.WeaponType && remainingToAssign > 0)
                             {
-                                int take = System.Math.Min(remainingToAssign, line.Quantity);
+                                int take = Math.Min(remainingToAssign, line.Quantity);
                                 remainingToAssign -= take;
                                 int leftover = line.Quantity - take;
                                 if (leftover > 0)
@@ -373,7 +373,7 @@ public class PlayerActionService
             // this branch. The engine decides whether the ceasefire actually breaks.
             if (activeCeasefire != null)
             {
-                var (afterCeasefireCheck, ceasefireEvent) = Simulation.CeasefireEngine.TryBreak(liveAfter, playerId, msg.TargetCountry, liveAfter.Balance);
+                var (afterCeasefireCheck, ceasefireEvent) = CeasefireEngine.TryBreak(liveAfter, playerId, msg.TargetCountry, liveAfter.Balance);
                 liveAfter = afterCeasefireCheck;
                 if (ceasefireEvent != null)
                 {
@@ -400,7 +400,7 @@ public class PlayerActionService
             WeaponCategory = w.Category,
             IsDualSupply = msg.IsDualSupply,
             IsProxyRouted = msg.IsProxyRouted,
-            Quantity = System.Math.Max(1, w.Quantity),
+            Quantity = Math.Max(1, w.Quantity),
             OrderId = msg.OrderId
         }).ToList();
 

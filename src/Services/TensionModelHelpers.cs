@@ -126,7 +126,7 @@ public static class TensionModelHelpers
     /// <summary>
     /// Combined pressure from hot neighbors: stage × 0.5 per neighbor at stage ≥ 2.
     /// </summary>
-    public static float ComputeNeighborPressure(System.Collections.Generic.IEnumerable<CountryStage> neighborStages)
+    public static float ComputeNeighborPressure(IEnumerable<CountryStage> neighborStages)
     {
         float pressure = 0f;
         foreach (var s in neighborStages)

@@ -56,7 +56,7 @@ public static class CeasefireEngine
             var key = string.CompareOrdinal(a, t) < 0 ? $"{a}|{t}" : $"{t}|{a}";
             if (seen.Add(key)) pairs.Add((a, t));
         }
-        foreach (var (from, to, _) in ArmsFair.Server.Services.SeedService.DirectedConflicts)
+        foreach (var (from, to, _) in SeedService.DirectedConflicts)
             AddPair(from, to);
         if (warPairs != null)
             foreach (var (From, To) in warPairs)
@@ -135,7 +135,7 @@ public static class CeasefireEngine
     /// with the class clamped to the table's range.
     /// </summary>
     public static int CeasefireVoteCap(int licenseClass)
-        => ArmsFair.Shared.Balance.CeasefireVotesPerClass[System.Math.Clamp(licenseClass, 0, ArmsFair.Shared.Balance.CeasefireVotesPerClass.Length - 1)];
+        => Balance.CeasefireVotesPerClass[Math.Clamp(licenseClass, 0, Balance.CeasefireVotesPerClass.Length - 1)];
 
     public static int ExtensionRounds(BalanceConfig cfg)
         => cfg.CeasefireExtensionRounds > 0 ? cfg.CeasefireExtensionRounds : 2;
@@ -205,7 +205,7 @@ public static class CeasefireEngine
             // The start tension is the rounded average of both parties, and a missing country
             // counts as 0. MathF.Round rounds halves to even, so tensions 40 and 51 average 45.5
             // and give 46.
-            int startTension = (int)System.MathF.Round((TensionOf(byIso, cf.AggressorIso) + TensionOf(byIso, cf.TargetIso)) / 2f);
+            int startTension = (int)MathF.Round((TensionOf(byIso, cf.AggressorIso) + TensionOf(byIso, cf.TargetIso)) / 2f);
             // rng.Next has an exclusive upper bound, hence the +1: the extra is 0 to
             // CeasefireRandExtraRounds inclusive. The same value goes into both RoundsRemaining
             // and TotalRoundsGranted, so extensions are measured from this first grant.

@@ -1,3 +1,4 @@
+using ArmsFair.Server.Services;
 using ArmsFair.Shared.Models;
 
 namespace ArmsFair.Server.Simulation;
@@ -21,7 +22,7 @@ public static class ConflictSides
         if (string.IsNullOrEmpty(isoA) || string.IsNullOrEmpty(isoB) || isoA == isoB) return false;
 
         // 1. Static timeline from SeedService.
-        foreach (var (aggressor, target, _) in Services.SeedService.DirectedConflicts)
+        foreach (var (aggressor, target, _) in SeedService.DirectedConflicts)
         {
             // Direction is ignored: either nation as aggressor counts.
             if ((aggressor == isoA && target == isoB) || (aggressor == isoB && target == isoA))

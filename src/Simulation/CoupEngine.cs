@@ -1,3 +1,4 @@
+using ArmsFair.Server.Services;
 using ArmsFair.Shared;
 using ArmsFair.Shared.Enums;
 using ArmsFair.Shared.Models;
@@ -85,14 +86,14 @@ public static class CoupEngine
     public static (WeaponCategory Category, int Quantity) RollTithe(Random rng, BalanceConfig cfg)
     {
         // Tier uses the hardcoded Balance.WeaponTierWeightsNormal; the quantity range uses a tier divisor of 1.
-        int tier = ArmsFair.Server.Services.TensionModelHelpers.PickTier(
-            ArmsFair.Shared.Balance.WeaponTierWeightsNormal, rng);
+        int tier = TensionModelHelpers.PickTier(
+            Balance.WeaponTierWeightsNormal, rng);
         // Kind and quantity draw from the same rng after the tier pick, so the order of these
         // calls fixes the stream.
-        var cat = ArmsFair.Server.Services.TensionModelHelpers.PickWeaponForTier(tier, rng);
+        var cat = TensionModelHelpers.PickWeaponForTier(tier, rng);
         // The upper bound is made inclusive here because Random.Next excludes its maximum;
         // Math.Max guards a range where hi is below lo.
-        var (lo, hi) = ArmsFair.Server.Services.TensionModelHelpers.TierQtyRange(tier, 1);
+        var (lo, hi) = TensionModelHelpers.TierQtyRange(tier, 1);
         // The result is never below 1, even if the tier range starts at zero.
         int qty = Math.Max(1, rng.Next(lo, Math.Max(lo, hi) + 1));
         return (cat, qty);
@@ -249,8 +250,8 @@ public static class CoupEngine
                         int jump = c.Tension + (full ? SuccessTensionJump(cfg) : PartialTensionJump(cfg));
                         // A full success is also lifted to at least TensionOpenMax; both results
                         // are clamped to 0..100.
-                        int nt = System.Math.Clamp(full ? System.Math.Max(jump, cfg.TensionOpenMax) : jump, 0, 100);
-                        var ns = ArmsFair.Shared.Balance.TensionToStage(nt, cfg);
+                        int nt = Math.Clamp(full ? Math.Max(jump, cfg.TensionOpenMax) : jump, 0, 100);
+                        var ns = Balance.TensionToStage(nt, cfg);
                         // Stages are recorded as ints before and after, even when the stage does
                         // not change.
                         countryChanges?.Add(new CountryChange(c.Iso, (int)c.Stage, (int)ns, nt));
@@ -258,7 +259,7 @@ public static class CoupEngine
                         {
                             Tension = nt,
                             Stage = ns,
-                            CapacityTier = ArmsFair.Server.Services.TensionModelHelpers.ComputeCapacityTier(c.Iso, ns, nt, cfg)
+                            CapacityTier = TensionModelHelpers.ComputeCapacityTier(c.Iso, ns, nt, cfg)
                         };
                     }).ToList();
                     state = state with { Countries = countries };

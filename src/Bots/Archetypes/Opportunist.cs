@@ -21,7 +21,7 @@ public sealed class Opportunist : IArchetype
         // Rank everything the player is licensed for by profit per unit of cost. Buy down the
         // ranking until capital runs dry or every category cap is met.
         var ranked = ArchetypeSupport.AllowedWeapons(self.LicenseClass)
-            .OrderByDescending(w => (float)w.BaseProfitMillions / System.Math.Max(1, w.BaseCostMillions));
+            .OrderByDescending(w => (float)w.BaseProfitMillions / Math.Max(1, w.BaseCostMillions));
 
         var lines = new List<ProcurementLine>();
         int remainingCapital = self.Capital;
@@ -42,14 +42,14 @@ public sealed class Opportunist : IArchetype
             // Each line spends about 75% of what is left, so cheaper-ranked lines still get
             // capital; e.g. 100 capital at cost 10 buys about 7 units.
             int affordable = (int)(remainingCapital * ArchetypeSupport.BudgetJitter(rng, 0.75f) / effectiveCost);
-            int qty = System.Math.Min(remaining, affordable);
+            int qty = Math.Min(remaining, affordable);
             if (qty <= 0)
                 continue;
 
             lines.Add(new ProcurementLine(w.Category, qty));
             // Rounding the cost up keeps the running budget from overstating what is left after
             // fractional heat-surge costs.
-            remainingCapital -= (int)System.Math.Ceiling(qty * effectiveCost);
+            remainingCapital -= (int)Math.Ceiling(qty * effectiveCost);
         }
 
         // Null rather than an empty message when nothing could be bought.
@@ -72,7 +72,7 @@ public sealed class Opportunist : IArchetype
             .Select(o => (Order: o, Country: ArchetypeSupport.CountryFor(state, o.Order.CountryIso)))
             .Where(x => x.Country is not null)
             .Select(x => (x.Order, Country: x.Country!,
-                Fillable: System.Math.Min(
+                Fillable: Math.Min(
                     x.Order.Remaining,
                     self.Inventory.GetValueOrDefault(x.Order.Order.WeaponType.ToString(), 0))))
             .Where(x => x.Fillable > 0)

@@ -42,7 +42,7 @@ public sealed class PeaceBroker : IArchetype
         var lines = new List<ProcurementLine>();
         // Capital is floored at zero after the reserve so a bot poorer than one light weapon buys
         // nothing here.
-        int remainingCapital = System.Math.Max(0, self.Capital - reserve);
+        int remainingCapital = Math.Max(0, self.Capital - reserve);
 
         foreach (var (cat, needed) in coverNeeds.OrderBy(
             kv => costByCat.TryGetValue(kv.Key, out var c) ? c : int.MaxValue))
@@ -51,13 +51,13 @@ public sealed class PeaceBroker : IArchetype
             int remaining = ArchetypeSupport.RemainingProcurementCap(self, cat);
             // Only the shortfall over stock on hand is bought, and never past the category
             // procurement cap.
-            int qty = System.Math.Min(System.Math.Max(0, needed - onHand), remaining);
+            int qty = Math.Min(Math.Max(0, needed - onHand), remaining);
             if (qty <= 0)
                 continue;
 
             float effectiveCost = (costByCat.TryGetValue(cat, out var bc) ? bc : 0) * heatSurge;
             int affordable = effectiveCost > 0f ? (int)(remainingCapital / effectiveCost) : 0;
-            int buyQty = System.Math.Min(qty, affordable);
+            int buyQty = Math.Min(qty, affordable);
             if (buyQty <= 0)
                 continue;
 
@@ -85,9 +85,9 @@ public sealed class PeaceBroker : IArchetype
                                 - lines.Where(l => l.Category == cat).Sum(l => l.Quantity);
                 float effectiveCost = (costByCat.TryGetValue(cat, out var bc) ? bc : 0) * heatSurge;
                 // Clamped at zero because on-hand stock can exceed what the order still needs.
-                int qty = System.Math.Max(0, System.Math.Min(iorder.Remaining - onHand, remaining));
+                int qty = Math.Max(0, Math.Min(iorder.Remaining - onHand, remaining));
                 int affordable = effectiveCost > 0f ? (int)(remainingCapital / effectiveCost) : 0;
-                int buyQty = System.Math.Min(qty, affordable);
+                int buyQty = Math.Min(qty, affordable);
                 if (buyQty > 0)
                 {
                     lines.Add(new ProcurementLine(cat, buyQty));
@@ -112,7 +112,7 @@ public sealed class PeaceBroker : IArchetype
         var light = CheapestLightWeapon(self);
         // Rounded up so the reserve always covers the surged price; e.g. cost 3 at surge 1.5
         // reserves 5.
-        return light is null ? 0 : (int)System.MathF.Ceiling(light.BaseCostMillions * heatSurge);
+        return light is null ? 0 : (int)MathF.Ceiling(light.BaseCostMillions * heatSurge);
     }
 
     // True when the peacekeeping upkeep for a round's actions plus one ceasefire vote would
@@ -126,7 +126,7 @@ public sealed class PeaceBroker : IArchetype
         float pct = state.Balance.CeasefireVoteCapitalPctOfCapital > 0
             ? state.Balance.CeasefireVoteCapitalPctOfCapital : 0.05f;
         // At least 1 so a vote always costs something even with tiny capital.
-        int vote = System.Math.Max(1, (int)(self.Capital * pct));
+        int vote = Math.Max(1, (int)(self.Capital * pct));
         // Threatened when capital cannot cover three rounds of upkeep plus a vote; e.g. upkeep 10
         // and vote 5 need 45.
         return self.Capital < (upkeep + vote) * FundingRunwayRounds;
@@ -171,7 +171,7 @@ public sealed class PeaceBroker : IArchetype
         int affordable = effectiveCost > 0f ? (int)(self.Capital / effectiveCost) : 0;
         // Quantity is bounded by the category cap, the per-round action cap and affordable units,
         // whichever is smallest.
-        int qty = System.Math.Min(System.Math.Min(remaining, actionCap), affordable);
+        int qty = Math.Min(Math.Min(remaining, actionCap), affordable);
         if (qty <= 0)
             return null;
 
@@ -189,7 +189,7 @@ public sealed class PeaceBroker : IArchetype
         var pick = ArchetypeSupport.PickAmongTop(chosen, 3, rng);
         if (pick.Order is not null)
         {
-            int qty = System.Math.Min(pick.Remaining,
+            int qty = Math.Min(pick.Remaining,
                 self.Inventory.GetValueOrDefault(pick.Order.WeaponType.ToString(), 0));
             // A funding order with no matching stock falls through to the income and fallback
             // paths.
@@ -207,7 +207,7 @@ public sealed class PeaceBroker : IArchetype
             var income = PickIncomeOrder(state, self, orders, rng, requireStock: true);
             if (income is { } o)
             {
-                int qty = System.Math.Min(o.Remaining,
+                int qty = Math.Min(o.Remaining,
                     self.Inventory.GetValueOrDefault(o.Order.WeaponType.ToString(), 0));
                 // No sale when the picked order's stock is zero, even if other eligible orders
                 // have stock.
@@ -224,7 +224,7 @@ public sealed class PeaceBroker : IArchetype
         if (!stock.Any())
             return null;
         // Inventory keys are weapon category names; a key that does not parse yields no sale.
-        if (!System.Enum.TryParse<WeaponCategory>(stock.First().Key, out var cat))
+        if (!Enum.TryParse<WeaponCategory>(stock.First().Key, out var cat))
             return null;
         string? iso = ArchetypeSupport.AnySellableCountryIso(state, rng, 5);
         // A single unit is sold with no target order, only to some sellable country found in up to

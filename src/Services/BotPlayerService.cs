@@ -783,11 +783,11 @@ public partial class BotPlayerService
                 }
             }
 
-            var bovPlayer = current.Players.FirstOrDefault(p => p.Id == bot.Id);
-            if (isNewVote && bovPlayer is not null)
+            var currentBot = current.Players.FirstOrDefault(p => p.Id == bot.Id);
+            if (isNewVote && currentBot is not null)
             {
-                if (bovPlayer.PeaceCredits < CeasefireEngine.VoteCreditCost(current.Balance) ||
-                    bovPlayer.Capital < CeasefireEngine.VoteCapitalFee(current.Balance, bovPlayer.Capital))
+                if (currentBot.PeaceCredits < CeasefireEngine.VoteCreditCost(current.Balance) ||
+                    currentBot.Capital < CeasefireEngine.VoteCapitalFee(current.Balance, currentBot.Capital))
                 {
                     _gameLogService.LogBotDecision(gameId, "Negotiation", round, bot.Username, $"ceasefire vote: {id} SKIPPED (cannot afford credit/capital cost)", null, true, "vote_cost");
                     continue;
@@ -812,9 +812,9 @@ public partial class BotPlayerService
         // Orders that are no longer active are skipped, so nothing is broadcast for them.
         if (order is null) return;
         int newFilled = _gameStateService.GetOrderFilled(gameId, orderId);
-        var (primaryId, primaryFilled) = _gameStateService.GetOrderOwner(gameId, orderId);
+        var (ownerId, claimedRound) = _gameStateService.GetOrderOwner(gameId, orderId);
         await _hub.Clients.Group(gameId).SendAsync("OrderFilled",
-            new OrderFilledMessage(orderId, gameId, newFilled, order.TotalQuantity, primaryId, primaryFilled));
+            new OrderFilledMessage(orderId, gameId, newFilled, order.TotalQuantity, ownerId, claimedRound));
     }
 
     // ----- Shared LLM call + parsing helpers -----

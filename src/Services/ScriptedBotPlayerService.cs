@@ -258,9 +258,9 @@ public class ScriptedBotPlayerService
         // against it.
         if (order == null) return;
         int totalFilled = _gameStateService.GetOrderFilled(gameId, orderId);
-        var (buyerSlot, buyerRound) = _gameStateService.GetOrderOwner(gameId, orderId);
+        var (ownerId, claimedRound) = _gameStateService.GetOrderOwner(gameId, orderId);
         await _hub.Clients.Group(gameId).SendAsync("OrderFilled",
-            new OrderFilledMessage(orderId, gameId, totalFilled, order.TotalQuantity, buyerSlot, buyerRound));
+            new OrderFilledMessage(orderId, gameId, totalFilled, order.TotalQuantity, ownerId, claimedRound));
     }
 
     // ── Negotiation vote ─────────────────────────────────────────────────

@@ -285,8 +285,8 @@ public static class CeasefireEngine
         var byIsoBreak = state.Countries.ToDictionary(c => c.Iso);
         // The display name falls back from company name to username to the raw player id.
         var breakerName = player?.CompanyName ?? player?.Username ?? playerId;
-        var aggressorName = byIsoBreak.TryGetValue(cf.AggressorIso, out var aggName) ? aggName.Name : cf.AggressorIso;
-        var targetName = byIsoBreak.TryGetValue(cf.TargetIso, out var tgtName) ? tgtName.Name : cf.TargetIso;
+        var aggressorName = byIsoBreak.TryGetValue(cf.AggressorIso, out var aggCountry) ? aggCountry.Name : cf.AggressorIso;
+        var targetName = byIsoBreak.TryGetValue(cf.TargetIso, out var tgtCountry) ? tgtCountry.Name : cf.TargetIso;
         var breakEvent = new Messages.GameEvent("ceasefire_broken", $"CEASEFIRE BROKEN: {breakerName.ToUpperInvariant()} sold weapons into the {aggressorName} and {targetName} ceasefire. Fine ${cfg.CeasefireBreakFineM}M, reputation " +
             $"-{cfg.CeasefireBreakRepLoss}, sanctioned {cfg.CeasefireBreakSanctionRounds} round(s).", PlayerId: playerId, Iso: targetIso);
 

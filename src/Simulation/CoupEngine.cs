@@ -250,16 +250,16 @@ public static class CoupEngine
                         int jump = c.Tension + (full ? SuccessTensionJump(cfg) : PartialTensionJump(cfg));
                         // A full success is also lifted to at least TensionOpenMax; both results
                         // are clamped to 0..100.
-                        int nt = Math.Clamp(full ? Math.Max(jump, cfg.TensionOpenMax) : jump, 0, 100);
-                        var ns = Balance.TensionToStage(nt, cfg);
+                        int newTension = Math.Clamp(full ? Math.Max(jump, cfg.TensionOpenMax) : jump, 0, 100);
+                        var newStage = Balance.TensionToStage(newTension, cfg);
                         // Stages are recorded as ints before and after, even when the stage does
                         // not change.
-                        countryChanges?.Add(new CountryChange(c.Iso, (int)c.Stage, (int)ns, nt));
+                        countryChanges?.Add(new CountryChange(c.Iso, (int)c.Stage, (int)newStage, newTension));
                         return c with
                         {
-                            Tension = nt,
-                            Stage = ns,
-                            CapacityTier = TensionModelHelpers.ComputeCapacityTier(c.Iso, ns, nt, cfg)
+                            Tension = newTension,
+                            Stage = newStage,
+                            CapacityTier = TensionModelHelpers.ComputeCapacityTier(c.Iso, newStage, newTension, cfg)
                         };
                     }).ToList();
                     state = state with { Countries = countries };

@@ -89,8 +89,8 @@ public static class LanchesterEngine
             : tracks;
 
         var outCountries = new List<CountryState>(dict.Count);
-        foreach (var kv in dict.Values)
-            outCountries.Add(kv);
+        foreach (var country in dict.Values)
+            outCountries.Add(country);
 
         return new Result(outCountries, newTracks, activePairs);
     }

@@ -22,29 +22,29 @@ public static class ProliferationEngine
         var tension = 0f;
 
         // Iterate a snapshot of the values so entries can be replaced in the dictionary during the loop.
-        foreach (var iso in byIso.Values.ToList())
+        foreach (var country in byIso.Values.ToList())
         {
-            if (iso.WeaponSupply.GetValueOrDefault("IcbmComponents", 0) < 1 || iso.WeaponSupply.GetValueOrDefault("FissileMaterials", 0) < 1)
+            if (country.WeaponSupply.GetValueOrDefault("IcbmComponents", 0) < 1 || country.WeaponSupply.GetValueOrDefault("FissileMaterials", 0) < 1)
                 continue;   // not both held
             // Not clamped: base 0.1, scale 0.5 and tier 2 give 0.1 * (1 + 1) = 0.2, and any chance
             // of 1 or more always assembles.
-            var chance = cfg.ProliferationBaseChance * (1f + cfg.ProliferationCapacityTierScale * iso.CapacityTier);
+            var chance = cfg.ProliferationBaseChance * (1f + cfg.ProliferationCapacityTierScale * country.CapacityTier);
             // The rng is drawn only for countries holding both parts, so with a fixed seed the
             // outcome depends on country order and holdings.
             if (rng.NextDouble() >= chance)
                 continue;
             // Copy so the caller's record and its dictionary stay unchanged.
-            var ws = new Dictionary<string, int>(iso.WeaponSupply);
+            var ws = new Dictionary<string, int>(country.WeaponSupply);
             ws["IcbmComponents"] = ws["IcbmComponents"] - 1;
             ws["FissileMaterials"] = ws["FissileMaterials"] - 1;
             ws["NuclearWarhead"] = ws.GetValueOrDefault("NuclearWarhead", 0) + 1;
             // Seller lineage: for each consumed component, take one unit from the seller with the largest
             // positive tally and credit that seller as a provenance of the warhead.
-            var wbs = new Dictionary<string, Dictionary<string, int>>(iso.WeaponSupplyBySeller);
+            var wbs = new Dictionary<string, Dictionary<string, int>>(country.WeaponSupplyBySeller);
             var newSellers = new Dictionary<string, int>(wbs.GetValueOrDefault("NuclearWarhead") ?? new Dictionary<string, int>());
-            foreach (var pid in new[] { "IcbmComponents", "FissileMaterials" })
+            foreach (var component in new[] { "IcbmComponents", "FissileMaterials" })
             {
-                if (!wbs.TryGetValue(pid, out var tally))
+                if (!wbs.TryGetValue(component, out var tally))
                     continue;
                 // OrderByDescending is stable, so on a tie the seller enumerated first in the
                 // tally wins.
@@ -54,14 +54,14 @@ public static class ProliferationEngine
                     continue;
                 // A new inner dictionary replaces the shared one, and a seller reaching zero keeps
                 // its entry.
-                wbs[pid] = new Dictionary<string, int>(tally) { [sid] = pick.Value - 1 };
+                wbs[component] = new Dictionary<string, int>(tally) { [sid] = pick.Value - 1 };
                 newSellers[sid] = newSellers.GetValueOrDefault(sid, 0) + 1;
             }
             // Skipped when no seller was credited, so no empty warhead tally is added.
             if (newSellers.Count > 0) wbs["NuclearWarhead"] = newSellers;
-            byIso[iso.Iso] = iso with { WeaponSupply = ws, WeaponSupplyBySeller = wbs };
+            byIso[country.Iso] = country with { WeaponSupply = ws, WeaponSupplyBySeller = wbs };
             tension += cfg.ProliferationGeoTensionBump;
-            events.Add(new HumanCostEvent($"INTEL: {iso.Name.ToUpperInvariant()} HAS ASSEMBLED A NUCLEAR WEAPON FROM ACQUIRED COMPONENTS.", iso.Iso, 0f));
+            events.Add(new HumanCostEvent($"INTEL: {country.Name.ToUpperInvariant()} HAS ASSEMBLED A NUCLEAR WEAPON FROM ACQUIRED COMPONENTS.", country.Iso, 0f));
         }
 
         var newTracks = events.Count > 0 ? (tracks with { GeoTension = tracks.GeoTension + tension }).Clamp() : tracks;

@@ -336,7 +336,7 @@ public partial class BotPlayerService
         // Once MarketHeat reaches 70, every unit costs 25% more. A 4M unit is offered at 5M. The
         // same factor is passed to TrimLinesToBudget so the trimmed order matches the prices the
         // model was shown.
-        var heatSurge = state.Tracks.MarketHeat >= 70f ? 1.25f : 1f;
+        var heatSurge = state.Tracks.MarketHeat >= state.Balance.MarketHeatInflationThresh ? state.Balance.MarketHeatProcurementSurge : 1f;
         // Every licensed category is offered (cost, per-round cap, what the bot has already
         // bought this round) — restricting the menu would bias bots toward whichever tier
         // happens to be cheapest at the team's starting license, collapsing the whole

@@ -28,7 +28,7 @@ public class PlayerActionService
         }
 
         // Heated markets get pricier.
-        float marketMultiplier = state.Tracks.MarketHeat >= 70f ? 1.25f : 1f;
+        float marketMultiplier = state.Tracks.MarketHeat >= state.Balance.MarketHeatInflationThresh ? state.Balance.MarketHeatProcurementSurge : 1f;
         // Cost is rounded up to whole millions after the heat multiplier. For example, 3 units at
         // 10M with MarketHeat at 70 or more gives 30 × 1.25 = 37.5, which is charged as 38.
         int totalCostM = (int)Math.Ceiling(msg.Lines.Sum(l => WeaponCatalog.Items.First(i => i.Category == l.Category).BaseCostMillions * l.Quantity) * marketMultiplier);

@@ -132,7 +132,7 @@ public static class TensionModelHelpers
         foreach (var s in neighborStages)
         {
             // Neighbours below stage 2 add nothing. Stages 1, 2 and 4 give 0 + 1 + 2 = 3.
-            if ((int)s >= 2) pressure += (int)s * 0.5f;
+            if (s >= CountryStage.Conflict) pressure += (int)s * 0.5f;
         }
         return pressure;
     }
@@ -172,7 +172,7 @@ public static class TensionModelHelpers
         int cap = tiv >= 500 ? (tiv >= 6000 ? 4 : tiv >= 2000 ? 3 : 2) : (tiv >= 50 ? 1 : -1);
 
         int tensionBoost = tension >= cfg.HighTensionThreshold ? 1 : 0;
-        int stageBoost   = ((int)stage >= 4) ? 1 : 0;
+        int stageBoost   = stage >= CountryStage.War ? 1 : 0;
         // Both boosts together still add only 1.
         int boost = Math.Max(tensionBoost, stageBoost); // the two boosts cannot stack
 

@@ -55,11 +55,11 @@ public static class PeacekeepingEngine
             return (state, pkCost, false, "INSUFFICIENT_CAPITAL");
 
         // Track relief and peace gain shrink or grow with the number of players.
-        var scale = Balance.PlayerCountTrackScale(state.Players.Count, 0.5f);
+        var scale = Balance.PlayerCountTrackScale(state.Players.Count, cfg.BaseInstabilityScale);
         var newTracks = (state.Tracks with
         {
-            Instability = state.Tracks.Instability + -2f * scale,
-            GeoTension = state.Tracks.GeoTension + -1f * scale,
+            Instability = state.Tracks.Instability - 2f * scale,
+            GeoTension = state.Tracks.GeoTension - 1f * scale,
         }).Clamp();
 
         // The chance is taken from the tracks before this investment lowers tension, so paying

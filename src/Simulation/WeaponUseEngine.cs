@@ -434,7 +434,7 @@ public static class WeaponUseEngine
         for (int i = 0; i < list.Count; i++)
         {
             double e = Math.Max(1f, list[i].E10); // guard non-positive pops — weights must be strictly positive
-            if (weaponTier >= 3) e *= e; // nuclear tier favors the largest cities
+            if (weaponTier >= NuclearTier) e *= e; // nuclear tier favors the largest cities
             w[i] = e;
             total += e;
         }

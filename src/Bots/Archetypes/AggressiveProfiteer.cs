@@ -62,7 +62,7 @@ public sealed class AggressiveProfiteer : IArchetype
                 .Where(x => x.c is not null)
                 .Select(x => (x.o, c: x.c!, qty: Math.Min(x.o.Remaining, self.Inventory.GetValueOrDefault(x.o.Order.WeaponType.ToString(), 0))))
                 .Where(x => x.qty > 0)
-                .OrderByDescending(x => (int)x.c.Stage)
+                .OrderByDescending(x => x.c.Stage)
                 .ThenByDescending(x => x.c.Tension)
                 .ThenByDescending(x => Balance.WeaponTier(x.o.Order.WeaponType))
                 .ThenByDescending(x => WeaponCatalog.Items.First(i => i.Category == x.o.Order.WeaponType).BaseProfitMillions

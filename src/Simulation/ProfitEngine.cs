@@ -75,35 +75,35 @@ public static class ProfitEngine
     /// </summary>
     private static int BaseProfit(WeaponCategory w) => w switch
     {
-        WeaponCategory.SmallArms    =>   6,
-        WeaponCategory.ClassIVDrones    =>  14,
-        WeaponCategory.ClassIIDrones       =>   8,
-        WeaponCategory.Vehicles        =>  60,
-        WeaponCategory.ClassVDrones   => 120,
-        WeaponCategory.CruiseMissiles     =>  48,
-        WeaponCategory.CombatHelicopters  => 210,
-        WeaponCategory.IcbmComponents       =>  35,
-        WeaponCategory.AirDefense   =>  82,
-        WeaponCategory.FighterJets     => 320,
-        WeaponCategory.NuclearWarhead => 3000,
-        WeaponCategory.FissileMaterials => 260,
+        WeaponCategory.SmallArms         =>    6,
+        WeaponCategory.ClassIVDrones     =>   14,
+        WeaponCategory.ClassIIDrones     =>    8,
+        WeaponCategory.Vehicles          =>   60,
+        WeaponCategory.ClassVDrones      =>  120,
+        WeaponCategory.CruiseMissiles    =>   48,
+        WeaponCategory.CombatHelicopters =>  210,
+        WeaponCategory.IcbmComponents    =>   35,
+        WeaponCategory.AirDefense        =>   82,
+        WeaponCategory.FighterJets       =>  320,
+        WeaponCategory.NuclearWarhead    => 3000,
+        WeaponCategory.FissileMaterials  =>  260,
         _ => throw new ArgumentOutOfRangeException(nameof(w))
     };
 
     private static int BaseCost(WeaponCategory w) => w switch
     {
-        WeaponCategory.SmallArms    =>   3,
-        WeaponCategory.ClassIVDrones    =>   8,
-        WeaponCategory.ClassIIDrones       =>   5,
-        WeaponCategory.Vehicles        =>  35,
-        WeaponCategory.ClassVDrones   =>  75,
-        WeaponCategory.CruiseMissiles     =>  30,
-        WeaponCategory.CombatHelicopters  => 150,
-        WeaponCategory.IcbmComponents       =>  20,
-        WeaponCategory.AirDefense   =>  50,
-        WeaponCategory.FighterJets     => 200,
-        WeaponCategory.NuclearWarhead => 2000,
-        WeaponCategory.FissileMaterials => 150,
+        WeaponCategory.SmallArms         =>    3,
+        WeaponCategory.ClassIVDrones     =>    8,
+        WeaponCategory.ClassIIDrones     =>    5,
+        WeaponCategory.Vehicles          =>   35,
+        WeaponCategory.ClassVDrones      =>   75,
+        WeaponCategory.CruiseMissiles    =>   30,
+        WeaponCategory.CombatHelicopters =>  150,
+        WeaponCategory.IcbmComponents    =>   20,
+        WeaponCategory.AirDefense        =>   50,
+        WeaponCategory.FighterJets       =>  200,
+        WeaponCategory.NuclearWarhead    => 2000,
+        WeaponCategory.FissileMaterials  =>  150,
         _ => throw new ArgumentOutOfRangeException(nameof(w))
     };
 }

@@ -52,11 +52,12 @@ public partial class BotPlayerService
                 })
                 .Where(o => o.remaining > 0)
                 .ToList();
+            var ceasefireIsos = CeasefireEngine.ActiveIsos(state);
             var countries = state.Countries.Select(c => new
             {
                 iso = c.Iso, name = c.Name, stage = c.Stage.ToString(), tension = c.Tension,
                 aggressor = c.IsAggressive, threatened = c.IsTarget,
-                ceasefire = CeasefireEngine.ActiveFor(state, c.Iso) != null,
+                ceasefire = ceasefireIsos.Contains(c.Iso),
             }).ToList();
             var saleTypes = Enum.GetValues<SaleType>().Where(t => LicenseService.IsSaleTypeAllowed(t, bot.LicenseClass)).Select(t => t.ToString());
             var doctrineLine = _doctrines.TryGetValue((gameId, bot.Id), out var doctrine)

@@ -53,11 +53,11 @@ public partial class PhaseOrchestrator
 
         // 5. Wars spread: a neighbour that the war spills into gains tension.
         var spreadInto = new List<string>();
+        int investors = state.Players.Count(p => p.LastPeacekeepingRound == state.Round);
         foreach (var c in state.Countries.Where(c => c.Stage == CountryStage.War))
         {
             int sales = actions.Count(a => a.TargetCountry == c.Iso);
             int signatories = state.Ceasefires.Where(cf => cf.AggressorIso == c.Iso || cf.TargetIso == c.Iso).SelectMany(cf => cf.Votes).Distinct().Count();
-            int investors = state.Players.Count(p => p.LastPeacekeepingRound == state.Round);
             float chance = SpreadEngine.ComputeSpreadChance(sales, signatories, investors, true, state.Tracks.Instability >= cfg.HighTensionThreshold, cfg);
             spreadInto.AddRange(SpreadEngine.ComputeSpreads(c.Iso, adjacency.GetValueOrDefault(c.Iso) ?? [], chance, rng));
         }

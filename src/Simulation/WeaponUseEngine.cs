@@ -403,10 +403,11 @@ public static class WeaponUseEngine
                 city?.Name));
         }
 
-        // A non-positive casualty target is treated as 1, which avoids dividing by zero. This
-        // round's casualties add to the track, so the costs other events put on it stay.
+        // A non-positive casualty target is treated as 1, which avoids dividing by zero. The track
+        // follows the cumulative death toll, war casualties included, and never drops below it;
+        // this round's strikes add on top, so the costs other events put on it stay.
         var total = cfg.CivilianCostCasualtyTarget > 0f ? cfg.CivilianCostCasualtyTarget : 1f;
-        var civilianCost = Math.Clamp(tracks.CivilianCost + (casualties - tracks.EstimatedCasualties) / total * 100f, 0f, 100f);
+        var civilianCost = Math.Clamp(Math.Max(casualties / total * 100f, tracks.CivilianCost + (casualties - tracks.EstimatedCasualties) / total * 100f), 0f, 100f);
 
         var updatedTracks = (tracks with
         {

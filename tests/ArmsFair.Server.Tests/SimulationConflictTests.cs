@@ -339,13 +339,14 @@ public class SimulationConflictTests
         Near(0.6, r.DoomByPlayer["s1"]);
         Near(60.8, r.Tracks.EstimatedCasualties);
         Near(10 + 60.8 / 500_000 * 100, r.Tracks.CivilianCost);
-        // War casualties already on the tracks bring CivilianCost up to their share of the target.
-        var war = WeaponUseEngine.Resolve([strike], [a, c], new WorldTracks { EstimatedCasualties = 400_000 }, Cfg, new Draws(0.0));
-        Near((400_000 + 60.8) / 500_000 * 100, war.Tracks.CivilianCost);
         Near(0.5, r.Tracks.GeoTension);
         var e = Assert.Single(r.Events);
         Assert.Equal(("CCC", "AAA", "SmallArms", (string?)null), (e.Iso, e.AttackerIso, e.Weapon, e.City));
         Assert.Contains("intercepts 2", e.Description);
+
+        // War casualties already on the tracks bring CivilianCost up to their share of the target.
+        var war = WeaponUseEngine.Resolve([strike], [a, c], new WorldTracks { EstimatedCasualties = 400_000 }, Cfg, new Draws(0.0));
+        Near((400_000 + 60.8) / 500_000 * 100, war.Tracks.CivilianCost);
     }
 
     [Fact]
